@@ -1,8 +1,7 @@
 using System;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Linq;
+using System.Reactive;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -10,23 +9,17 @@ using LiveView.Developer;
 using LiveView.Infrastructure.Controls;
 using LiveView.Infrastructure.Extensions;
 using LiveView.Infrastructure.Logging;
+using LiveView.Logic.CrossCutting.Events;
 using LiveView.Logic.SingleInstance;
 using MahApps.Metro.Controls;
 using SharpRaven;
 
 namespace LiveView.Logic
 {
-    public class MainWindow : MetroWindow, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : MetroWindow
     {
         private readonly RavenClient _ravenClient;
         private MainViewModel _viewModel;
-        internal global::LiveView.Logic.Toolbar.ToolbarView Toolbar;
-        internal global::LiveView.Logic.ImageAnalysis.ImageAnalysisView ImageAnalysisView;
-        internal System.Windows.Controls.Canvas PictureCanvas;
-        internal System.Windows.Forms.Integration.WindowsFormsHost PictureBoxHost;
-        internal global::LiveView.Logic.Scale.SlideView SlideView;
-        internal global::LiveView.Logic.Settings.Objectives.ObjectivesView ObjectivesBar;
-        private bool _contentLoaded;
 
         public MainWindow(RavenClient ravenClient)
         {
@@ -105,54 +98,6 @@ namespace LiveView.Logic
             await _viewModel.Initialize();
         }
 
-        [DebuggerNonUserCode] [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-
-            _contentLoaded = true;
-            var resourceLocater =
-                new Uri("/LiveView;component/logic/mainwindow.xaml", UriKind.Relative);
-            Application.LoadComponent(this, resourceLocater);
-        }
-        
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void global::System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((CommandBinding) target).Executed += OnOpenExpertWindow;
-                    break;
-                case 2:
-                    Toolbar = (global::LiveView.Logic.Toolbar.ToolbarView) target;
-                    break;
-                case 3:
-                    ImageAnalysisView = (global::LiveView.Logic.ImageAnalysis.ImageAnalysisView) target;
-                    break;
-                case 4:
-                    PictureCanvas = (System.Windows.Controls.Canvas) target;
-                    break;
-                case 5:
-                    PictureBoxHost = (System.Windows.Forms.Integration.WindowsFormsHost) target;
-                    break;
-                case 6:
-                    SlideView = (global::LiveView.Logic.Scale.SlideView) target;
-                    break;
-                case 7:
-                    ObjectivesBar = (global::LiveView.Logic.Settings.Objectives.ObjectivesView) target;
-                    break;
-                default:
-                    _contentLoaded = true;
-                    break;
-            }
-        }
-
         public static RoutedCommand OpenExpertWindowCommand = new RoutedCommand();
 
         private void OnOpenExpertWindow(object sender, ExecutedRoutedEventArgs e)
@@ -167,14 +112,8 @@ namespace LiveView.Logic
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            EventBus.Instance.AppClosingRequested.OnNext(Unit.Default);
             Application.Current.Shutdown();
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal Delegate _CreateDelegate(Type delegateType, string handler)
-        {
-            return Delegate.CreateDelegate(delegateType, this, handler);
         }
     }
 }

@@ -2,7 +2,8 @@
  * Drives the broadcast panel: it keeps a channel id, builds the shareable viewer link and its QR
  * code from that id, and starts or stops the BroadcastStream through a BroadcastWindow dialog.
  * Camera events from EventBus decide whether broadcasting is allowed, and they stop a running
- * broadcast when the camera goes away. The BroadcastingStopped event flips IsBroadcasting back.
+ * broadcast when the camera goes away. The BroadcastingStarted and BroadcastingStopped events set
+ * IsBroadcasting.
  * The id is saved in AppSettings, so the same link survives restarts until the user explicitly
  * refreshes it.
  */
@@ -73,11 +74,12 @@ namespace LiveView.Logic.Broadcast
             EventBus.Instance
                 .CameraDisconnected
                 .Subscribe(OnCameraDisconnected);
-            // Every BroadcastingStopped event toggles IsBroadcasting rather than setting it to
-            // false, so it relies on the flag being true at that moment.
+            EventBus.Instance
+                .BroadcastingStarted
+                .Subscribe(_ => SetBroadcastingState(true));
             EventBus.Instance
                 .BroadcastingStopped
-                .Subscribe(_ => SwitchBroadcastingState());
+                .Subscribe(_ => SetBroadcastingState(false));
         }
 
         public bool IsBroadcasting { get; private set; }
@@ -103,10 +105,9 @@ namespace LiveView.Logic.Broadcast
             {
                 if (!IsBroadcasting)
                 {
-                    // The flag flips only after Start completes; if Start throws, IsBroadcasting
-                    // stays false.
+                    // Start publishes BroadcastingStarted, or BroadcastingStopped when it fails,
+                    // and those events set IsBroadcasting.
                     await _broadcastStream.Start(BroadcastId);
-                    SwitchBroadcastingState();
                 }
                 else
                 {
@@ -117,9 +118,9 @@ namespace LiveView.Logic.Broadcast
             }).ShowAsDialog(this);
         }
 
-        private void SwitchBroadcastingState()
+        private void SetBroadcastingState(bool isBroadcasting)
         {
-            IsBroadcasting = !IsBroadcasting;
+            IsBroadcasting = isBroadcasting;
             OnPropertyChanged(nameof(IsBroadcasting));
             // Refreshing the id is disabled while live, so the link viewers are using cannot
             // change mid-broadcast.

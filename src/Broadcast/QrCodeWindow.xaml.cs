@@ -1,7 +1,7 @@
 /*
- * Code-behind for a MahApps Metro window whose markup holds only an empty grid named
- * StartBroadcastLayout; the constructor just loads that markup with InitializeComponent, which
- * must run before any named element is used.
+ * Code-behind for a MahApps Metro window that shows its DataContext, the QR code DrawingImage, in
+ * a grid named StartBroadcastLayout; the constructor just loads that markup with
+ * InitializeComponent, which must run before any named element is used.
  */
 using System.Net.Sockets;
 using LiveView.Infrastructure;

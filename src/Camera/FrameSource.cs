@@ -179,7 +179,7 @@ namespace LiveView.Logic.Camera
             // Every fresh result is published, valid or not, before the error cases are handled.
             EventBus.Instance.LicenseChecked.OnNext(_latestLicenseCheckingResult);
 
-            if (_latestLicenseCheckingResult.Type == LicenseErrorType.TimeServerMismatch)
+            if (_latestLicenseCheckingResult.Type == LicenseCheckingResultType.InvalidSystemTime)
             {
                 // A time-server mismatch gets its own notice; whether it also blocks the camera is
                 // decided by IsLicenseValid below.

@@ -207,13 +207,14 @@ namespace LiveView.Logic.Camera
             // The method name serves as the consumer key passed to LastFrameManager.Get.
             const string consumerKey = nameof(GetLastFrame);
             // The clone belongs to the caller, who must dispose it, and can be drawn on without
-            // altering the stored frame.
-            return (Bitmap) LastFrameManager.Instance.Get(consumerKey).Clone();
+            // altering the stored frame. Null before the first frame.
+            return (Bitmap) LastFrameManager.Instance.Get(consumerKey)?.Clone();
         }
 
         public Bitmap GetLastFrameWithMeasurements()
         {
             Bitmap lastFrame = GetLastFrame();
+            if (lastFrame == null) return null;
             using (var g = Graphics.FromImage(lastFrame))
             {
                 // Only the length and area tools are drawn onto the export, using the scale from
@@ -265,7 +266,7 @@ namespace LiveView.Logic.Camera
             // The clone is disposed once it has been converted to a BitmapSource.
             using (Bitmap frame = GetLastFrame())
             {
-                return frame.ToBitmapSource();
+                return frame?.ToBitmapSource();
             }
         }
 

@@ -23,10 +23,8 @@ using LiveView.Logic.CrossCutting.Events;
 using LiveView.Logic.ImageAnalysis.Api;
 using LiveView.Logic.ImageAnalysis.Results;
 using LiveView.Logic.ImageAnalysis.Selection;
-using LiveView.Logic.Monitoring;
 using LiveView.Logic.Scale;
 using LiveView.Logic.Tools;
-using LiveView.Logic.Tools.LineScan;
 using LiveView.License;
 using Newtonsoft.Json;
 using OneOf;
@@ -194,12 +192,11 @@ namespace LiveView.Logic.ImageAnalysis
                 var result = MessageWindow.ShowAsNotification(
                     Properties.Resources.WarningTitle,
                     Properties.Resources.ImageAnalysisIsNotForMedicalUseText,
-                    showDoNotShowAgainOption: true);
+                    showCancel: true);
 
                 if (result == false)
                 {
-                    // user has clicked 'cancel' and dont show again is unchecked
-                    // we have to abort
+                    // user has clicked 'cancel', we have to abort
                     return false;
                 }
 
@@ -296,7 +293,7 @@ namespace LiveView.Logic.ImageAnalysis
                     MessageWindow.ShowAsNotification(
                         Properties.Resources.ImageAnalysisTitle,
                         notificationText,
-                        showDoNotShowAgainOption: false);
+                        showCancel: false);
                 }
                 // The run is counted here, before the request is sent, so a request that later
                 // fails still uses up a trial run.

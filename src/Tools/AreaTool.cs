@@ -55,8 +55,9 @@ namespace LiveView.Logic.Tools
             var drawingProcess = Observable.Merge(drawingStream, addPointStream);
 
             // Each event edits the same list in place and re-emits it. Trace: from [A, A], a move
-            // to M inserts because Count is 2, giving [M, A, A]. A move to N then replaces index
-            // 1, giving [M, N, A], and a click at B inserts at index 1, giving [M, B, N, A].
+            // to M inserts after the start point because Count is 2, giving [A, M, A]. A move to N
+            // then replaces index 1, giving [A, N, A], and a click at B inserts at index 1, giving
+            // [A, B, N, A].
             var stream = obs1.SelectMany(points =>
             {
                     return drawingProcess;
@@ -64,7 +65,7 @@ namespace LiveView.Logic.Tools
                 {
                     if (newPoint.added || points.Count == 2)
                     {
-                        points.Insert(points.Count - 2, newPoint.point);
+                        points.Insert(newPoint.added ? points.Count - 2 : points.Count - 1, newPoint.point);
                     }
                     else
                     {

@@ -112,7 +112,7 @@ namespace LiveView.Logic.Tools
         /// <summary>
         /// Returns the extent of the specified points
         /// </summary>
-        public static RectangleF GetExtent(IReadOnlyCollection<PointF> points)
+        public static RectangleF GetExtent(this IReadOnlyCollection<PointF> points)
         {
             // An empty collection makes Min throw InvalidOperationException.
             var minX = points.Min(p => p.X);

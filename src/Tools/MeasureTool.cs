@@ -38,9 +38,10 @@ namespace LiveView.Logic.Tools
                 // Only turning the tool on is gated by the warning. If the user declines it, the
                 // tool stays off.
                 if (value && !CheckNotForMedicalPurposeAndNeedCalibrationShown()) return;
-                // The manager deactivates the previously active tool and calls Activate on this
-                // one before the flag changes.
-                _toolManager.Activate(this);
+                // Turning on, the manager deactivates the previously active tool and calls Activate
+                // on this one before the flag changes; turning off, it deactivates this one.
+                if (value) _toolManager.Activate(this);
+                else _toolManager.DeactivateCurrentTool();
                 _isActive = value;
                 OnPropertyChanged();
             }

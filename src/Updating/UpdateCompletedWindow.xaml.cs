@@ -1,19 +1,12 @@
-using System.CodeDom.Compiler;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
-using System.Windows.Documents;
-using System.Windows.Markup;
 using LiveView.Infrastructure.Controls;
 using MahApps.Metro.Controls;
 
 namespace LiveView.Logic.Updating
 {
-    public class UpdateCompletedWindow : MetroWindow, IComponentConnector
+    public partial class UpdateCompletedWindow : MetroWindow
     {
-        internal Run VersionRun;
-        private bool _contentLoaded;
-
         public UpdateCompletedWindow()
         {
             InitializeComponent();
@@ -39,35 +32,6 @@ namespace LiveView.Logic.Updating
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://www.vendor.example/liveview-whats-new/");
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-            _contentLoaded = true;
-            Application.LoadComponent(this, new System.Uri("/LiveView;component/logic/updating/updatecompletedwindow.xaml", System.UriKind.Relative));
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.VersionRun = (Run)target;
-                    break;
-                case 2:
-                    ((Hyperlink)target).Click += this.Hyperlink_Click;
-                    break;
-                default:
-                    this._contentLoaded = true;
-                    break;
-            }
         }
     }
 }

@@ -207,6 +207,7 @@ namespace LiveView.Logic.Updating
                     }
 
                     StructuredLog.AppUpdated(currentVersionString, updateVersionString, updateType.ToString());
+                    AppSettings.Set(s => { s.Version = updateVersionString; s.UpdateNotificationRequired = true; });
                 }
                 finally
                 {

@@ -293,12 +293,12 @@ namespace LiveView.Logic.Broadcast.Streaming
 
             // Sent while the connection may still be open and before cancellation, without a
             // token.
-            _connection.SendIfConnected("stop", _currentSessionId);
+            _connection?.SendIfConnected("stop", _currentSessionId);
 
             _cts.Cancel();
             _cts = null;
 
-            _connection.DisposeAsync().ConfigureAwait(false);
+            _connection?.DisposeAsync().ConfigureAwait(false);
             _connection = null;
 
             EventBus.Instance.BroadcastingStopped.OnNext(Unit.Default);

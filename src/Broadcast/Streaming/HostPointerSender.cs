@@ -59,15 +59,16 @@ namespace LiveView.Logic.Broadcast.Streaming
             var data = new JObject();
             data["x"] = (int)(point.X * ratio);
             data["y"] = (int)(point.Y * ratio);
-            _connection.SendIfConnected("newHostPointer", data.ToString());
+            _connection?.SendIfConnected("newHostPointer", data.ToString());
         }
 
         private void OnBroadcastingHostDrew(IList<ClientPointerSet> list)
         {
-            var clientId = _connection.ConnectionId;
+            var clientId = _connection?.ConnectionId;
             if (clientId == null)
             {
-                // ConnectionId is null while not connected, so the batch is discarded.
+                // ConnectionId is null while not connected or after Detach, so the batch is
+                // discarded.
                 return;
             }
 
@@ -95,7 +96,7 @@ namespace LiveView.Logic.Broadcast.Streaming
             data.Add("points", jsonPoints);
             data.Add("clientId", clientId);
             data.Add("clientColor", clientColor);
-            _connection.SendIfConnected("newClientPointers", data.ToString());
+            _connection?.SendIfConnected("newClientPointers", data.ToString());
         }
 
         private double GetRatio()

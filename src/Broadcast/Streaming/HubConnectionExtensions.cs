@@ -21,9 +21,9 @@ namespace LiveView.Logic.Broadcast.Streaming
             {
                 try
                 {
-                    // Wait blocks the calling thread. On timeout the method returns without error
-                    // while the send may still be in progress.
-                    if (!connection.SendAsync(methodName, arg, cancellationToken).Wait(SendingTimeoutMs))
+                    // Wait blocks the calling thread. On timeout the send is cancelled and the
+                    // method returns without error.
+                    if (!connection.SendAsync(methodName, arg, cts.Token).Wait(SendingTimeoutMs))
                         cts.Cancel(true);
                 }
                 catch (AggregateException)

@@ -120,24 +120,24 @@ namespace LiveView.Logic.Dicom.Settings
 
 		/// <summary>
 		/// Tests the enabled connections one after another: worklist, then storage, then query.
-		/// Each status is first reset to None so the window hides the old result. The continuation
-		/// then writes the VerificationStatus that VerifyConnectionAsync returns.
+		/// Each status is first reset to None so the window hides the old result. The awaited
+		/// VerificationStatus is then written back on the caller's (UI) thread.
 		/// </summary>
 		private async Task OnTestConnection()
 		{
 			if (UseWorklist)
 			{
 				WorklistConnectionParameter.ConnectionStatus = VerificationStatus.None;
-				await DicomConnection.VerifyConnectionAsync(WorklistConnectionParameter.ConnectionParameter).ContinueWith(i => WorklistConnectionParameter.ConnectionStatus = i.Result);
+				WorklistConnectionParameter.ConnectionStatus = await DicomConnection.VerifyConnectionAsync(WorklistConnectionParameter.ConnectionParameter);
 			}
 
 			StoreConnectionParameter.ConnectionStatus = VerificationStatus.None;
-			await DicomConnection.VerifyConnectionAsync(StoreConnectionParameter.ConnectionParameter).ContinueWith(i => StoreConnectionParameter.ConnectionStatus = i.Result);
+			StoreConnectionParameter.ConnectionStatus = await DicomConnection.VerifyConnectionAsync(StoreConnectionParameter.ConnectionParameter);
 
 			if (UseQuery)
 			{
 				QueryConnectionParameter.ConnectionStatus = VerificationStatus.None;
-				await DicomConnection.VerifyConnectionAsync(QueryConnectionParameter.ConnectionParameter).ContinueWith(i => QueryConnectionParameter.ConnectionStatus = i.Result);
+				QueryConnectionParameter.ConnectionStatus = await DicomConnection.VerifyConnectionAsync(QueryConnectionParameter.ConnectionParameter);
 			}
 		}
 

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using LiveView.Dicom.Logic.ConnectionConfiguration;
 using LiveView.Infrastructure.Mvvm;
-using LiveView.Infrastructure.Utilities;
 using MahApps.Metro.Controls;
 
 
@@ -26,6 +25,31 @@ namespace LiveView.Logic.Dicom.Settings
 		{
 			this.InitializeComponent();
 			this.DataContextChanged += HandleDataContextChanged;
+		}
+
+		/// <summary>
+		/// Moves the three status handlers from the old view model's connections to the new one's
+		/// and runs them once, so the labels start from the current status. Any change of a
+		/// connection also re-checks whether the test can run.
+		/// </summary>
+		private void HandleDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			if (e.OldValue is ConnectionSettingsViewModel old)
+			{
+				old.WorklistConnectionParameter.PropertyChanged -= HandleWorklistConnectionPropertyChanged;
+				old.StoreConnectionParameter.PropertyChanged -= HandleStoreConnectionPropertyChanged;
+				old.QueryConnectionParameter.PropertyChanged -= HandleQueryConnectionPropertyChanged;
+			}
+
+			if (e.NewValue is ConnectionSettingsViewModel vm)
+			{
+				vm.WorklistConnectionParameter.PropertyChanged += HandleWorklistConnectionPropertyChanged;
+				vm.StoreConnectionParameter.PropertyChanged += HandleStoreConnectionPropertyChanged;
+				vm.QueryConnectionParameter.PropertyChanged += HandleQueryConnectionPropertyChanged;
+				HandleWorklistConnectionPropertyChanged(vm, null);
+				HandleStoreConnectionPropertyChanged(vm, null);
+				HandleQueryConnectionPropertyChanged(vm, null);
+			}
 		}
 
 		/// <summary>
@@ -51,6 +75,7 @@ namespace LiveView.Logic.Dicom.Settings
 				// tooltip, so hovering over it shows why the test failed.
 				StoreFailHelp.Visibility = StoreFailLabel.Visibility;
 				StoreFailHelp.ToolTip = vm.StoreConnectionParameter.ErrorMessage;
+				vm.TestConnectionCommand.RaiseCanExecuteChanged();
 			}
 		}
 
@@ -73,6 +98,7 @@ namespace LiveView.Logic.Dicom.Settings
 					: Visibility.Collapsed;
 				QueryFailHelp.Visibility = QueryFailLabel.Visibility;
 				QueryFailHelp.ToolTip = vm.QueryConnectionParameter.ErrorMessage;
+				vm.TestConnectionCommand.RaiseCanExecuteChanged();
 			}
 		}
 
@@ -95,6 +121,7 @@ namespace LiveView.Logic.Dicom.Settings
 					: Visibility.Collapsed;
 				WorklistFailHelp.Visibility = WorklistFailLabel.Visibility;
 				WorklistFailHelp.ToolTip = vm.WorklistConnectionParameter.ErrorMessage;
+				vm.TestConnectionCommand.RaiseCanExecuteChanged();
 			}
 		}
 	}

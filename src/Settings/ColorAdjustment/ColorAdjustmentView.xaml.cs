@@ -71,19 +71,19 @@ namespace LiveView.Logic.Settings.ColorAdjustment
 
                 using (Image<Gray, byte> img = image[0])
                 {
-                    builder.Calculate(new[] { img }, true, null);
+                    builder.Calculate(new[] { img }, false, null);
                     builder.CopyTo(hBlue);
                 }
 
                 using (Image<Gray, byte> img = image[1])
                 {
-                    builder.Calculate(new[] { img }, true, null);
+                    builder.Calculate(new[] { img }, false, null);
                     builder.CopyTo(hGreen);
                 }
 
                 using (Image<Gray, byte> img = image[2])
                 {
-                    builder.Calculate(new[] { img }, true, null);
+                    builder.Calculate(new[] { img }, false, null);
                     builder.CopyTo(hRed);
                 }
 

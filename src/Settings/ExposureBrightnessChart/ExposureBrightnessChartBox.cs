@@ -12,7 +12,6 @@ using System.Reactive.Subjects;
 using System.Windows.Forms;
 using LiveView.Logic.Brightness;
 using LiveView.Logic.Camera;
-using LiveView.Logic.Settings.Calibration.Brightness;
 using LiveView.Logic.Settings.Calibration.Intensity;
 using ZedGraph;
 

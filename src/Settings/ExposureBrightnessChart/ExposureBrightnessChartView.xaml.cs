@@ -90,7 +90,7 @@ namespace LiveView.Logic.Settings.ExposureBrightnessChart
                         // the finally block.
                         if (cancellationToken.IsCancellationRequested)
                             return;
-                        await IntensityCalibrator.Instance.SetExposure(exposure);
+                        await IntensityCalibrator.Instance.SetExposure(exposure, cancellationToken);
                         // Each reading is taken after the awaited exposure change, so
                         // brightnessValues[i] pairs with exposureValues[i].
                         brightnessValues.Add(BrightnessMonitor.Instance.CurrentBrightness);
@@ -106,8 +106,9 @@ namespace LiveView.Logic.Settings.ExposureBrightnessChart
                 }
                 finally
                 {
-                    // Restores the exposure even after cancellation or an exception.
-                    await IntensityCalibrator.Instance.SetExposure(initialExposure);
+                    // Restores the exposure even after cancellation or an exception; this wait
+                    // cannot be cancelled, so the locker is always re-enabled.
+                    await IntensityCalibrator.Instance.SetExposure(initialExposure, System.Threading.CancellationToken.None);
                     intensityLockerDisabler.Dispose();
                 }
             }, cancellationToken);

@@ -131,6 +131,11 @@ namespace LiveView.Logic.Dicom.Export.Patient
             DialogResult = false;
         }
 
+        private void OnRefreshWorklist(object obj)
+        {
+            _ = WorklistSelection.RefreshAsync();
+        }
+
         /// <summary>
         /// Call only after CanGonextCommand has allowed Next, because tabs 0 and 1 use their
         /// selected entry without a null check. Returns null for any index other than 0 to 2.

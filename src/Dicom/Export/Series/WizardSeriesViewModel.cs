@@ -21,6 +21,7 @@ namespace LiveView.Logic.Dicom.Export.Series
 		private PatientEntity _selectedPatient;
 		private string _newSeriesDescription;
 		private bool? _dialogResult;
+		private SeriesEntity _selectedSeriesFromHistory;
 
 		#endregion
 
@@ -36,7 +37,11 @@ namespace LiveView.Logic.Dicom.Export.Series
 
 		public IList<SeriesEntity> SeriesHistory => SelectedPatient?.IncludedSeries;
 
-		public SeriesEntity SelectedSeriesFromHistory { get; set; }
+		public SeriesEntity SelectedSeriesFromHistory
+		{
+			get => _selectedSeriesFromHistory;
+			set => SetProperty(ref _selectedSeriesFromHistory, value, () => OnPropertyChanged(nameof(GoNextCommand)), nameof(SelectedSeriesFromHistory));
+		}
 
 		public bool NewSeriesSelected
 		{

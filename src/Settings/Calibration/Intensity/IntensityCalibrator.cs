@@ -172,9 +172,10 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
         /// Inverts GetProportionalExposure. Up to the exposure cap, the value becomes exposure with
         /// gain 0. Above it, exposure is pinned at the cap and gain supplies the ratio, limited to
         /// the gain maximum. With a 20000 cap, 40000 gives gain ln 2 / 0.114034 ≈ 6.08, written as
-        /// 6.1.
+        /// 6.1. The settle wait watches the given token, or without one the token of the last
+        /// Calibrate.
         /// </summary>
-        public async Task SetExposure(double proportionalExposure)
+        public async Task SetExposure(double proportionalExposure, CancellationToken? cancellationToken = null)
         {
             double gain = 0;
             
@@ -201,7 +202,7 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
             _framesAfterSettingsChange = 0;
             
             _settingsAppliedEvent.Reset();
-            await WaitOneAsync(_settingsAppliedEvent, IterationTimeoutMs, _cancellationToken);
+            await WaitOneAsync(_settingsAppliedEvent, IterationTimeoutMs, cancellationToken ?? _cancellationToken);
         }
 
         /// <summary>

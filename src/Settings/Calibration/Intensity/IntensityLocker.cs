@@ -120,12 +120,12 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
                 if (Math.Abs(TargetBrightness - _currentBrightness) > Precision)
                 {
                     _calibrationStartedAt = DateTime.UtcNow;
+                    var cts = _cts;
                     await IntensityCalibrator.Instance
-                        .Calibrate(TargetBrightness, _cts.Token);
+                        .Calibrate(TargetBrightness, cts.Token);
 
-                    // The exposure and gain are saved only if the locker's current token was not
-                    // canceled.
-                    if (!_cts.IsCancellationRequested)
+                    // The exposure and gain are saved only if this run's token was not canceled.
+                    if (!cts.IsCancellationRequested)
                     {
                         CameraSettings.SaveCurrentExposureGain();
                     }

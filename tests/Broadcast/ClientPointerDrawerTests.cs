@@ -1,0 +1,64 @@
+/*
+ * Tests of ClientPointerDrawer's overlay: pointer sets are painted as dots on every slide view paint,
+ * scaled with the view, and points older than 7 s are no longer drawn.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Reactive;
+using System.Windows.Forms;
+using LiveView.Logic.Broadcast.Streaming;
+using LiveView.Logic.CrossCutting.Events;
+using Xunit;
+
+namespace LiveView.Tests.Broadcast
+{
+    [Collection(BroadcastEventBusCollection.Name)]
+    public class ClientPointerDrawerTests
+    {
+        private static readonly Color Red = Color.FromArgb(255, 255, 0, 0);
+
+        [Fact]
+        public void Paint_DrawsPointsScaledWithTheView_AndExpiredPointsNot()
+        {
+            // The slide view controller is only needed for viewers' points (TranslateAndDraw).
+            var drawer = new ClientPointerDrawer(null);
+            drawer.Attach();
+            try
+            {
+                EventBus.Instance.BroadcastingHostPointDrawn.OnNext(new ClientPointerSet(Red, new List<Timestamped<Point>>
+                {
+                    Timestamped.Create(new Point(20, 20), DateTimeOffset.Now),
+                    Timestamped.Create(new Point(60, 60), DateTimeOffset.Now.AddSeconds(-8))
+                }));
+
+                using (var first = Paint(100))
+                using (var wider = Paint(200))
+                {
+                    Assert.Equal(Red.ToArgb(), first.GetPixel(20, 20).ToArgb());
+                    Assert.NotEqual(Red.ToArgb(), first.GetPixel(60, 60).ToArgb());
+                    // The first paint set the reference width, so twice the width draws at twice the place.
+                    Assert.Equal(Red.ToArgb(), wider.GetPixel(40, 40).ToArgb());
+                    Assert.NotEqual(Red.ToArgb(), wider.GetPixel(20, 20).ToArgb());
+                }
+            }
+            finally
+            {
+                drawer.Detach();
+            }
+        }
+
+        private static Bitmap Paint(int size)
+        {
+            var bitmap = new Bitmap(size, size);
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                // A bitmap's Graphics has an unbounded clip; the view's paint clips to its size.
+                var bounds = new Rectangle(0, 0, size, size);
+                graphics.SetClip(bounds);
+                EventBus.Instance.SlideViewPainted.OnNext(new PaintEventArgs(graphics, bounds));
+            }
+            return bitmap;
+        }
+    }
+}
