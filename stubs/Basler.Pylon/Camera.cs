@@ -42,8 +42,8 @@ namespace Basler.Pylon
 
     public class Camera : ICamera
     {
-        public const string ModelName = "Simulated acA1300-uc";
-        public const string SerialNumber = "SIM00001";
+        private const string ModelName = "Simulated acA1300-uc";
+        private const string SerialNumber = "SIM00001";
 
         /// <summary>
         /// There is one simulated device; like a real one it can be open in one Camera at a time.

@@ -13,8 +13,6 @@ namespace Basler.Pylon
         }
 
         public string Name { get; }
-
-        public override string ToString() => Name;
     }
 
     public class IntegerName : ParameterName

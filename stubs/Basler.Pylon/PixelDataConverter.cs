@@ -9,9 +9,6 @@ namespace Basler.Pylon
 {
     public class PixelDataConverter
     {
-        private static readonly int[,] RedFirst = { { 2, 1 }, { 1, 0 } };
-        private static readonly int[,] BlueFirst = { { 0, 1 }, { 1, 2 } };
-
         public PixelType OutputPixelFormat { get; set; } = PixelType.BGRA8packed;
 
         public unsafe void Convert(IntPtr buffer, long bufferSizeBytes, IImage source)
@@ -48,7 +45,7 @@ namespace Basler.Pylon
             try
             {
                 BayerDemosaic.ToBgr((byte*)handle.AddrOfPinnedObject(), srcStride, width, height,
-                    source.PixelTypeValue == PixelType.BayerRG8 ? RedFirst : BlueFirst,
+                    source.PixelTypeValue == PixelType.BayerRG8 ? BayerDemosaic.RedFirst : BayerDemosaic.BlueFirst,
                     (byte*)buffer, dstStride, 4);
             }
             finally

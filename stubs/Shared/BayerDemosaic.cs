@@ -14,6 +14,9 @@ namespace Accord.Imaging.Filters
 {
     internal static unsafe class BayerDemosaic
     {
+        public static readonly int[,] RedFirst = { { 2, 1 }, { 1, 0 } };
+        public static readonly int[,] BlueFirst = { { 0, 1 }, { 1, 2 } };
+
         /// <summary>
         /// pattern[row % 2, col % 2] names the colour at that site: 0 = blue, 1 = green, 2 = red.
         /// </summary>

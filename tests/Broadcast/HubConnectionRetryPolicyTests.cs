@@ -11,10 +11,10 @@ namespace LiveView.Tests.Broadcast
     public class HubConnectionRetryPolicyTests
     {
         [Theory]
-        [InlineData(0, 1.0)]
+        [InlineData(0.0, 1.0)]
         [InlineData(9.9, 1.0)]
-        [InlineData(10, null)]
-        [InlineData(30, null)]
+        [InlineData(10.0, null)]
+        [InlineData(30.0, null)]
         public void NextRetryDelay_StopsAfterTenSeconds(double elapsedSeconds, double? expectedDelaySeconds)
         {
             var context = new RetryContext { ElapsedTime = TimeSpan.FromSeconds(elapsedSeconds) };

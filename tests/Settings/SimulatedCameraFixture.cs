@@ -21,7 +21,7 @@ namespace LiveView.Tests.Settings
         public SimulatedCameraFixture()
         {
             _ = CameraSettings.Current;
-            FrameSource = new FrameSource(new TestLicenseManager(valid: true), () => new Camera());
+            FrameSource = new FrameSource(new TestLicenseManager(valid: true), () => new Basler.Pylon.Camera());
             var result = FrameSource.Connect();
             if (result != ConnectResult.Ok)
                 throw new InvalidOperationException("Simulated camera did not connect: " + result);

@@ -2,7 +2,7 @@
  * Code-behind that shows each connection's VerificationStatus on the settings window's status
  * labels. The constructor hooks DataContextChanged. The three property-changed handlers, one per
  * connection, act only while the data context is a ConnectionSettingsViewModel, and each sets
- * Visibility on its own connection's labels and help icon.
+ * Visibility on its own connection's labels and help icon, then re-checks the test command.
  */
 using System.ComponentModel;
 using System.Linq.Expressions;

@@ -17,22 +17,16 @@ namespace LiveView.Dicom.Service
     internal sealed class DicomAssociation : IDisposable
     {
         public const string VerificationSopClass = "1.2.840.10008.1.1";
-        private const int OwnMaxPdu = 65536;
-        private const int DefaultPduForUnlimitedPeer = 65536;
+        private const int MaxPdu = 65536;
+        private const int ConnectTimeoutMs = 10000;
+        private const int ReadTimeoutMs = 30000;
 
         private readonly TcpClient _client;
         private readonly Stream _stream;
         private readonly List<Context> _contexts = new List<Context>();
         private ushort _messageId;
         private bool _closed;
-
-        public static int ConnectTimeoutMs { get; set; } = 10000;
-        public static int ReadTimeoutMs { get; set; } = 30000;
-
-        /// <summary>
-        /// Maximum PDU length the peer accepts (0 = no limit), as announced in its A-ASSOCIATE-AC.
-        /// </summary>
-        public int PeerMaxPdu { get; private set; }
+        private int _peerMaxPdu;
 
         private sealed class Context
         {
@@ -109,7 +103,7 @@ namespace LiveView.Dicom.Service
                 WriteItem(body, 0x20, item.ToArray());
             }
             var userInfo = new MemoryStream();
-            WriteItem(userInfo, 0x51, BigEndian(OwnMaxPdu));
+            WriteItem(userInfo, 0x51, BigEndian(MaxPdu));
             WriteItem(userInfo, 0x52, Encoding.ASCII.GetBytes(DicomFile.ImplementationClassUid));
             WriteItem(userInfo, 0x55, Encoding.ASCII.GetBytes(DicomFile.ImplementationVersion));
             WriteItem(body, 0x50, userInfo.ToArray());
@@ -139,7 +133,7 @@ namespace LiveView.Dicom.Service
                     {
                         var subLength = pdu[sub + 2] << 8 | pdu[sub + 3];
                         if (pdu[sub] == 0x51 && subLength == 4)
-                            PeerMaxPdu = pdu[sub + 4] << 24 | pdu[sub + 5] << 16 | pdu[sub + 6] << 8 | pdu[sub + 7];
+                            _peerMaxPdu = pdu[sub + 4] << 24 | pdu[sub + 5] << 16 | pdu[sub + 6] << 8 | pdu[sub + 7];
                         sub += 4 + subLength;
                     }
                 }
@@ -186,7 +180,7 @@ namespace LiveView.Dicom.Service
         /// </summary>
         private void SendPData(byte contextId, bool isCommand, byte[] data)
         {
-            var chunk = (PeerMaxPdu > 0 ? PeerMaxPdu : DefaultPduForUnlimitedPeer) - 6;
+            var chunk = (_peerMaxPdu > 0 ? Math.Min(_peerMaxPdu, MaxPdu) : MaxPdu) - 6;
             for (var offset = 0; offset < data.Length || offset == 0; offset += chunk)
             {
                 var length = Math.Min(chunk, data.Length - offset);

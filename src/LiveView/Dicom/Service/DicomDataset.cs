@@ -57,8 +57,6 @@ namespace LiveView.Dicom.Service
             return this;
         }
 
-        public bool Contains(uint tag) => _elements.ContainsKey(tag);
-
         /// <summary>
         /// The value as text without padding, or null when the element is absent or a sequence.
         /// </summary>

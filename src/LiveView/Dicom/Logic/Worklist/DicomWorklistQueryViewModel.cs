@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using LiveView.Dicom.Model;
 using LiveView.Dicom.Service;
@@ -76,7 +77,8 @@ namespace LiveView.Dicom.Logic.Worklist
             try
             {
                 var name = PatientName?.Trim();
-                var identifier = new DicomDataset()
+                var identifier = new DicomDataset { Encoding = Encoding.UTF8 }
+                    .Add(DicomDataset.SpecificCharacterSet, "CS", "ISO_IR 192")
                     .Add(0x00080020, "DA", string.Empty)
                     .Add(0x00080030, "TM", string.Empty)
                     .Add(0x00080050, "SH", string.Empty)

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using LiveView.Dicom.Model;
 using LiveView.Dicom.Service;
@@ -77,7 +78,8 @@ namespace LiveView.Dicom.Logic.Worklist
                     .Add(0x00400003, "TM", string.Empty)
                     .Add(0x00400007, "LO", string.Empty)
                     .Add(0x00400009, "SH", string.Empty);
-                var identifier = new DicomDataset()
+                var identifier = new DicomDataset { Encoding = Encoding.UTF8 }
+                    .Add(DicomDataset.SpecificCharacterSet, "CS", "ISO_IR 192")
                     .Add(0x00080050, "SH", string.Empty)
                     .Add(0x00080090, "PN", string.Empty)
                     .Add(0x00100010, "PN", string.Empty)
