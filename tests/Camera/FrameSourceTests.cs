@@ -55,6 +55,11 @@ namespace LiveView.Tests.Camera
                 var dim = BrightnessAt(400);
                 var bright = BrightnessAt(800);
                 Assert.InRange(dim, 1, bright - 20);
+
+                // The monitor keeps its last reading; leave one taken at the restored settings for
+                // the tests that follow.
+                Dispose();
+                BrightnessAt(CameraSettings.Current.Exposure);
             }
             finally
             {

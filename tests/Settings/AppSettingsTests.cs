@@ -15,7 +15,7 @@ using Xunit;
 
 namespace LiveView.Tests.Settings
 {
-    [Collection("AppSettings")]
+    [Collection("Camera")]
     public class AppSettingsTests
     {
         private static T NewInstance<T>(string fileName) where T : class

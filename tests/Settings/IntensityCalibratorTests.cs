@@ -1,8 +1,11 @@
 /*
- * Tests of the intensity calibrator on the simulated camera: a run ends in the target band, a
- * reading already in the band changes nothing, and proportional exposure is written as exposure up
- * to its cap, then gain up to its cap.
+ * Tests of the intensity calibrator on the simulated camera: a run ends in the target band (a
+ * target above 250 is lowered to 250), a reading already in the band changes nothing, proportional
+ * exposure is written as exposure up to its cap, then gain up to its cap, and an exposure write
+ * given its own token (as the exposure chart does) is not stopped by a cancelled calibration.
  */
+using System;
+using System.Threading;
 using System.Threading.Tasks;
 using LiveView.Logic.Brightness;
 using LiveView.Logic.Camera;
@@ -15,23 +18,26 @@ namespace LiveView.Tests.Settings
     public class IntensityCalibratorTests : IClassFixture<SimulatedCameraFixture>
     {
         [Theory]
-        [InlineData(300d, 150d)]
-        [InlineData(5000d, 100d)]
-        public async Task CalibrationOnSimulatedCameraEndsInTargetBand(double startExposure, double target)
+        [InlineData(300d, 150d, 150d)]
+        [InlineData(5000d, 100d, 100d)]
+        [InlineData(300d, 600d, 250d)]
+        public async Task CalibrationOnSimulatedCameraEndsInTargetBand(double startExposure, double target, double band)
         {
-            await IntensityCalibrator.Instance.SetExposure(startExposure);
-            Assert.True(SimulatedCameraFixture.WaitUntil(
-                () => OffTarget(BrightnessMonitor.Instance.CurrentBrightness, target), 3000));
+            await IntensityCalibrator.Instance.SetExposure(startExposure, CancellationToken.None);
+            SimulatedCameraFixture.Settle();
+            Assert.True(Math.Abs(BrightnessMonitor.Instance.CurrentBrightness - band) > 10);
 
             await IntensityCalibrator.Instance.Calibrate(target);
 
-            Assert.InRange(BrightnessMonitor.Instance.CurrentBrightness, target - 10, target + 10);
+            Assert.InRange(BrightnessMonitor.Instance.CurrentBrightness, band - 10, band + 10);
             Assert.False(IntensityCalibrator.IsRunning);
         }
 
         [Fact]
         public async Task ReadingAlreadyWithinTenOfTargetChangesNothing()
         {
+            await IntensityCalibrator.Instance.SetExposure(1000, CancellationToken.None);
+            SimulatedCameraFixture.Settle();
             var before = (CameraSettings.Current.Exposure, CameraSettings.Current.Gain);
 
             await IntensityCalibrator.Instance.Calibrate(BrightnessMonitor.Instance.CurrentBrightness + 5);
@@ -50,12 +56,25 @@ namespace LiveView.Tests.Settings
         [InlineData(50d, 100d, 0d)]
         public async Task ProportionalExposureIsSplitIntoExposureThenGainWithinCaps(double proportional, double exposure, double gain)
         {
-            await IntensityCalibrator.Instance.SetExposure(proportional);
+            await IntensityCalibrator.Instance.SetExposure(proportional, CancellationToken.None);
 
             Assert.Equal(exposure, CameraSettings.Current.Exposure);
             Assert.Equal(gain, CameraSettings.Current.Gain);
         }
 
-        private static bool OffTarget(double brightness, double target) => brightness > 0 && System.Math.Abs(brightness - target) > 10;
+        [Fact]
+        public async Task ExposureWriteWithItsOwnTokenIsNotStoppedByACancelledCalibration()
+        {
+            await IntensityCalibrator.Instance.SetExposure(1000, CancellationToken.None);
+            SimulatedCameraFixture.Settle();
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            await IntensityCalibrator.Instance.Calibrate(BrightnessMonitor.Instance.CurrentBrightness + 100, cancelled.Token);
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => IntensityCalibrator.Instance.SetExposure(2000));
+            await IntensityCalibrator.Instance.SetExposure(3000, new CancellationTokenSource().Token);
+
+            Assert.Equal(3000, CameraSettings.Current.Exposure);
+        }
     }
 }

@@ -1,12 +1,11 @@
 /*
  * Connects the simulated camera through FrameSource with a licence manager that accepts it, starts
- * the brightness monitor and the intensity calibrator over it, and waits for the first measured
- * frame; disconnects on dispose.
+ * the brightness monitor and the intensity calibrator over it, and waits for a settled brightness
+ * reading; disconnects on dispose.
  */
 using System;
 using System.Diagnostics;
 using System.Threading;
-using Basler.Pylon;
 using LiveView.Logic.Brightness;
 using LiveView.Logic.Camera;
 using LiveView.Logic.Settings.Calibration.Intensity;
@@ -27,15 +26,25 @@ namespace LiveView.Tests.Settings
                 throw new InvalidOperationException("Simulated camera did not connect: " + result);
             BrightnessMonitor.Initialize();
             IntensityCalibrator.Initialize(FrameSource);
-            WaitUntil(() => BrightnessMonitor.Instance.CurrentBrightness > 0, 5000);
+            Settle();
         }
 
-        public static bool WaitUntil(Func<bool> condition, int timeoutMs)
+        /// <summary>
+        /// Waits until the brightness reading is above 0 and has not changed for 300 ms, so it
+        /// belongs to the camera's present settings.
+        /// </summary>
+        public static void Settle()
         {
+            var last = double.NaN;
             var sw = Stopwatch.StartNew();
-            while (!condition() && sw.ElapsedMilliseconds < timeoutMs)
-                Thread.Sleep(20);
-            return condition();
+            while (sw.ElapsedMilliseconds < 5000)
+            {
+                Thread.Sleep(300);
+                var now = BrightnessMonitor.Instance.CurrentBrightness;
+                if (now > 0 && now == last)
+                    return;
+                last = now;
+            }
         }
 
         public void Dispose()
