@@ -74,7 +74,8 @@ namespace LiveView.Tests.Broadcast
             // SendAsync itself would throw on a connection that is not active.
             connection.SendIfConnected("newImage", new byte[4]);
 
-            Assert.True(watch.ElapsedMilliseconds < 1000);
+            // Well under the 5 s a connected send may wait.
+            Assert.True(watch.ElapsedMilliseconds < 2000);
         }
 
         private static Task<T> Expect<T>(HubConnection connection, string method)

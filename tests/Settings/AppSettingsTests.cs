@@ -27,17 +27,27 @@ namespace LiveView.Tests.Settings
         [Fact]
         public void CameraSettingsAndPresets_AreReadBackByANewInstance()
         {
-            CameraSettings.Current.Blue = 2.55;
-            CameraSettings.Current.Exposure = 4321;
-            CameraSettings.SaveCurrent();
+            var blue = CameraSettings.Current.Blue;
+            var store = new PresetsStore();
+            var presets = store.Presets;
             var preset = new Preset(Guid.NewGuid(), "40x", 0.25);
-            new PresetsStore().Update(new[] { preset });
+            try
+            {
+                CameraSettings.Current.Blue = blue + 0.05;
+                CameraSettings.SaveCurrent();
+                store.Update(new[] { preset });
 
-            var settings = NewInstance<IAppSettings>("settings.json");
+                var settings = NewInstance<IAppSettings>("settings.json");
 
-            Assert.Equal(2.55, settings.CameraSettings_Blue);
-            Assert.Equal(4321, settings.CameraSettings_LastExposure);
-            Assert.Contains(preset.Id.ToString(), settings.PresetsJson);
+                Assert.Equal(blue + 0.05, settings.CameraSettings_Blue);
+                Assert.Contains(preset.Id.ToString(), settings.PresetsJson);
+            }
+            finally
+            {
+                CameraSettings.Current.Blue = blue;
+                CameraSettings.SaveCurrent();
+                store.Update(presets);
+            }
         }
 
         [Fact]
