@@ -90,7 +90,7 @@ namespace LiveView.Logic.ImageAnalysis.Results
 
             TumorsPercentsSet = new StackChartControlItemsSet(
                 new StackChartControlItem("Positive", 0.0),
-                new StackChartControlItem("Negatuve", 0.0));
+                new StackChartControlItem("Negative", 0.0));
         }
 
         /// <summary>
