@@ -29,7 +29,7 @@ namespace LiveView.Logic.Broadcast.Streaming
             var g = byte.Parse(colorItems[2]);
             var b = byte.Parse(colorItems[3]);
 
-            var color = Color.FromArgb((byte)(float.Parse(colorItems[4]) * 255), r, g, b);
+            var color = Color.FromArgb((byte)(float.Parse(colorItems[4], System.Globalization.CultureInfo.InvariantCulture) * 255), r, g, b);
 
             var jIntervalMs = jtoken.Value<JArray>("points");
 

@@ -60,9 +60,10 @@ namespace LiveView.Logic.Broadcast.Streaming
 
             var viewSize = _slideViewController.GetSlideViewSize();
 
-            // Scale from the on-screen view to the 1280x720 broadcast frame, computed per axis.
-            var widthRatio = (double) BroadcastStream.MaxWidth / viewSize.Width;
-            var heightRatio = (double) BroadcastStream.MaxHeight / viewSize.Height;
+            // Scale from the on-screen view to the broadcast frame (at most 1280x720, the size of
+            // the last current state sent), computed per axis.
+            var widthRatio = (double) BroadcastStream.Width / viewSize.Width;
+            var heightRatio = (double) BroadcastStream.Height / viewSize.Height;
 
             // The larger ratio is applied to both axes. Example: a 640x480 view gives 2.0 and 1.5,
             // so every point is multiplied by 2.0.
