@@ -23,7 +23,6 @@ namespace Squirrel
             SHA1 = sha1;
             Filename = filename;
             Filesize = filesize;
-            PackageName = match.Groups["app"].Value;
             Version = new SemanticVersion(match.Groups["version"].Value);
             IsDelta = match.Groups["kind"].Value.Equals("delta", StringComparison.OrdinalIgnoreCase);
         }
@@ -31,7 +30,6 @@ namespace Squirrel
         public string SHA1 { get; }
         public string Filename { get; }
         public long Filesize { get; }
-        public string PackageName { get; }
         public SemanticVersion Version { get; }
         public bool IsDelta { get; }
 
