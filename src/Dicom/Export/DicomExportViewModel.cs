@@ -60,7 +60,7 @@ namespace LiveView.Logic.Dicom.Export
 			{
 				SelectedSeries = WizardSeries.GetSelectedSeries(),
 				SelectedPatient = WizardSeries.SelectedPatient,
-				ImageToSend = ImageToSend.ToBitmapSource()
+				ImageToSend = ImageToSend?.ToBitmapSource()
 			};
 		}
 
