@@ -158,6 +158,7 @@ namespace LiveView.Logic.Broadcast
                 _broadcastStream.StopByCameraDisconnected();
                 IsBroadcasting = false;
                 OnPropertyChanged(nameof(IsBroadcasting));
+                RefreshBroadcastIdCommand.RaiseCanExecuteChanged();
             }
 
             _canBroadcast = false;
@@ -171,6 +172,7 @@ namespace LiveView.Logic.Broadcast
                 _broadcastStream.StopByCameraConnectionLost();
                 IsBroadcasting = false;
                 OnPropertyChanged(nameof(IsBroadcasting));
+                RefreshBroadcastIdCommand.RaiseCanExecuteChanged();
             }
 
             _canBroadcast = false;

@@ -40,7 +40,9 @@ namespace LiveView.Logic.Scale
             
             ScaleBar.Redraw(pe.Graphics, Size);
             
-            EventBus.Instance.SlideViewPainted.OnNext(pe);
+            // Subscribers get the paint's Graphics, clipped as before, and the whole client area
+            // as ClipRectangle, so the view's size is known on a partial repaint too.
+            EventBus.Instance.SlideViewPainted.OnNext(new PaintEventArgs(pe.Graphics, ClientRectangle));
         }
     }
 }

@@ -5,7 +5,8 @@
  * newly joined viewers, then joins and sends the current state. The frame loop runs on the thread
  * pool until the shared cancellation source is cancelled. Both the loop and the acknowledgement
  * handler stop the broadcast when FrameSender reports TooSlow. Stop returns at once when the
- * source is null or cancelled, so repeated stop requests run the teardown once.
+ * source is null or cancelled, and it takes the source under a lock, so repeated or concurrent
+ * stop requests run the teardown once.
  */
 using System;
 using System.Reactive;
@@ -59,6 +60,7 @@ namespace LiveView.Logic.Broadcast.Streaming
         /// Stop, which is how Stop recognises it has already run.
         /// </summary>
         private CancellationTokenSource _cts;
+        private readonly object _stopLock = new object();
         private HubConnection _connection;
         private string _currentSessionId;
         private DateTime? _startedAt;
@@ -279,8 +281,14 @@ namespace LiveView.Logic.Broadcast.Streaming
         /// </summary>
         private void Stop(string reason = null)
         {
-            if (_cts == null || _cts.IsCancellationRequested)
-                return;
+            CancellationTokenSource cts;
+            lock (_stopLock)
+            {
+                cts = _cts;
+                if (cts == null || cts.IsCancellationRequested)
+                    return;
+                _cts = null;
+            }
 
             var sentFramesCount = _frameSender.SentFramesCount;
             var sentFramesBytes = _frameSender.SentFramesBytes;
@@ -295,8 +303,7 @@ namespace LiveView.Logic.Broadcast.Streaming
             // token.
             _connection?.SendIfConnected("stop", _currentSessionId);
 
-            _cts.Cancel();
-            _cts = null;
+            cts.Cancel();
 
             _connection?.DisposeAsync().ConfigureAwait(false);
             _connection = null;

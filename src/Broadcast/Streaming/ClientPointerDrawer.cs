@@ -35,7 +35,7 @@ namespace LiveView.Logic.Broadcast.Streaming
         private IDisposable _broadcastingHostDrewSub;
 
         /// <summary>
-        /// Width of the first painted clip area; zero means no paint has happened yet.
+        /// Width of the view at the first paint; zero means no paint has happened yet.
         /// </summary>
         private float _graphicsReferenceWidth;
         /// <summary>
@@ -64,12 +64,13 @@ namespace LiveView.Logic.Broadcast.Streaming
 
         private void OnSlideViewPainted(System.Windows.Forms.PaintEventArgs pe)
         {
-            // The first paint fixes the reference, so the scale is 1 for that paint.
+            // The first paint fixes the reference, so the scale is 1 for that paint. SlideView
+            // passes its whole client area as ClipRectangle, so a partial repaint keeps the scale.
             if (_graphicsReferenceWidth == 0)
             {
-                _graphicsReferenceWidth = pe.Graphics.ClipBounds.Width;
+                _graphicsReferenceWidth = pe.ClipRectangle.Width;
             }
-            _graphicsScale = pe.Graphics.ClipBounds.Width / _graphicsReferenceWidth;
+            _graphicsScale = pe.ClipRectangle.Width / _graphicsReferenceWidth;
             // The transform multiplies every stored coordinate by the scale, so stored points must
             // be in reference coordinates.
             pe.Graphics.ScaleTransform(_graphicsScale, _graphicsScale);
@@ -103,6 +104,11 @@ namespace LiveView.Logic.Broadcast.Streaming
                     }
                 }
             }
+
+            // Sets whose points have all expired are dropped, so the list does not keep growing.
+            _clientPointersLock.EnterWriteLock();
+            _clientPointers.RemoveAll(set => set.Points.Count == 0);
+            _clientPointersLock.ExitWriteLock();
         }
 
         private void OnBroadcastingHostDrew(ClientPointerSet pointerSet)

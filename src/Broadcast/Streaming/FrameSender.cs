@@ -32,7 +32,7 @@ namespace LiveView.Logic.Broadcast.Streaming
         /// volatile.
         /// </summary>
         private volatile bool _cameraSettingsChanged;
-        private readonly IDisposable _cameraSettingsChangedSub;
+        private IDisposable _cameraSettingsChangedSub;
 
         public ulong SentFramesBytes { get; private set; }
         public uint SentFramesCount { get; private set; }
@@ -44,9 +44,6 @@ namespace LiveView.Logic.Broadcast.Streaming
             // 500 ms and floors at 500 ms. Each accepted interval is published on the event bus.
             _imageReceivedWaiter = new DataReceivedWaiter(5, 5000, 500, 500, 
                 intervalMs => EventBus.Instance.BroadcastIntervalChanged.OnNext(intervalMs));
-
-            _cameraSettingsChangedSub =
-                EventBus.Instance.CameraSettingsChanged.Subscribe(OnCameraSettingsChanged);
         }
 
         private void OnCameraSettingsChanged(Unit u)
@@ -62,12 +59,15 @@ namespace LiveView.Logic.Broadcast.Streaming
             _connection = connection;
             // Puts the send interval back to its initial 500 ms for the new connection.
             _imageReceivedWaiter.Clear();
+            // Subscribed on every attach, since Detach disposes the subscription.
+            _cameraSettingsChangedSub =
+                EventBus.Instance.CameraSettingsChanged.Subscribe(OnCameraSettingsChanged);
         }
 
         public void Detach()
         {
             _connection = null;
-            _cameraSettingsChangedSub.Dispose();
+            _cameraSettingsChangedSub?.Dispose();
 
             // Stop reads these counters for its log before calling Detach, which zeroes them.
             SentFramesCount = 0;

@@ -119,14 +119,15 @@ namespace LiveView.Logic.Dicom.Export.Sending
         }
 
         /// <summary>
-        /// Every exit resets SendingInProgress in the finally block, including the early return and
-        /// any exception. Exceptions are logged and shown as a generic message instead of reaching
-        /// the command.
+        /// Every exit resets SendingInProgress and deletes a temp file left over in the finally
+        /// block, including the early return and any exception. Exceptions are logged and shown as
+        /// a generic message instead of reaching the command.
         /// </summary>
         private async Task OnConvertAndSend()
         {
             SendingInProgress = true;
             SendingMessage = "Start sending";
+            string tmpFile = null;
 
             try
             {
@@ -137,7 +138,7 @@ namespace LiveView.Logic.Dicom.Export.Sending
                     return;
                 }
 
-                var tmpFile = Path.GetTempFileName();
+                tmpFile = Path.GetTempFileName();
 
                 var converter = new DicomConverter();
 
@@ -185,6 +186,9 @@ namespace LiveView.Logic.Dicom.Export.Sending
             }
             finally
             {
+                // A successful store has already deleted the file; after a failure it is deleted here.
+                if (tmpFile != null && File.Exists(tmpFile))
+                    File.Delete(tmpFile);
                 SendingInProgress = false;
             }
 
