@@ -92,6 +92,8 @@ namespace LiveView.Tests.Broadcast
                 var bounds = new Rectangle(0, 0, size, size);
                 graphics.SetClip(clip ?? bounds);
                 EventBus.Instance.SlideViewPainted.OnNext(new PaintEventArgs(graphics, bounds));
+                // The handlers that paint after the drawer draw unscaled.
+                Assert.True(graphics.Transform.IsIdentity);
             }
             return bitmap;
         }

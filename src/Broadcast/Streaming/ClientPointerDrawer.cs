@@ -72,7 +72,9 @@ namespace LiveView.Logic.Broadcast.Streaming
             }
             _graphicsScale = pe.ClipRectangle.Width / _graphicsReferenceWidth;
             // The transform multiplies every stored coordinate by the scale, so stored points must
-            // be in reference coordinates.
+            // be in reference coordinates. It is undone after the dots, so the handlers that paint
+            // after this one draw unscaled.
+            var graphicsState = pe.Graphics.Save();
             pe.Graphics.ScaleTransform(_graphicsScale, _graphicsScale);
 
             _clientPointersLock.EnterReadLock();
@@ -104,6 +106,7 @@ namespace LiveView.Logic.Broadcast.Streaming
                     }
                 }
             }
+            pe.Graphics.Restore(graphicsState);
 
             // Sets whose points have all expired are dropped, so the list does not keep growing.
             _clientPointersLock.EnterWriteLock();
