@@ -80,7 +80,19 @@ namespace LiveView.Logic.Camera
                 // than being rethrown; InvalidOperationException and SEHException both count as
                 // camera not found.
                 _camera = _cameraFactory();
-                _camera.Open();
+                try
+                {
+                    _camera.Open();
+                }
+                catch
+                {
+                    // A camera that failed to open is not kept; it is disposed off this thread, as
+                    // Disconnect does, and the error goes on to the result mapping below.
+                    var camera = _camera;
+                    _camera = null;
+                    Task.Run(() => camera.Dispose());
+                    throw;
+                }
             }
             catch (InvalidOperationException ex)
             {

@@ -37,28 +37,31 @@ namespace LiveView.Logic.Camera {
             // garbage collector from moving the array while native code points into it.
             var handle = GCHandle.Alloc((byte[])grabbedImage.PixelData, GCHandleType.Pinned);
 
-            // The stride is set to Width, which treats the frame as one byte per pixel with rows
-            // packed back to back.
-            using (var dataImage = new UnmanagedImage(
-                handle.AddrOfPinnedObject(),
-                grabbedImage.Width,
-                grabbedImage.Height,
-                grabbedImage.Width,
-                PixelFormat.Format8bppIndexed)) {
+            try {
+                // The stride is set to Width, which treats the frame as one byte per pixel with
+                // rows packed back to back.
+                using (var dataImage = new UnmanagedImage(
+                    handle.AddrOfPinnedObject(),
+                    grabbedImage.Width,
+                    grabbedImage.Height,
+                    grabbedImage.Width,
+                    PixelFormat.Format8bppIndexed)) {
                
-                if (!AccordFilters.TryGetValue(grabbedImage.PixelTypeValue, out var filter)) {
-                    filter = new BayerFilter();
-                    // Every pixel type other than BayerRG8 gets the BG pattern.
-                    filter.BayerPattern = grabbedImage.PixelTypeValue == PixelType.BayerRG8
-                        ? BayerRg8Pattern
-                        : BayerBg8Pattern;
-                    AccordFilters.Add(grabbedImage.PixelTypeValue, filter);
+                    if (!AccordFilters.TryGetValue(grabbedImage.PixelTypeValue, out var filter)) {
+                        filter = new BayerFilter();
+                        // Every pixel type other than BayerRG8 gets the BG pattern.
+                        filter.BayerPattern = grabbedImage.PixelTypeValue == PixelType.BayerRG8
+                            ? BayerRg8Pattern
+                            : BayerBg8Pattern;
+                        AccordFilters.Add(grabbedImage.PixelTypeValue, filter);
+                    }
+                    // Apply returns a new image, so the source wrapper can be disposed and the pin
+                    // released after this call, or after it fails.
+                    var result = filter.Apply(dataImage);
+                    return result;
                 }
-                // Apply returns a new image, so the source wrapper can be disposed and the pin
-                // released after this call.
-                var result = filter.Apply(dataImage);
+            } finally {
                 handle.Free();
-                return result;
             }
         }
 
@@ -84,24 +87,26 @@ namespace LiveView.Logic.Camera {
             var pointer = handle.AddrOfPinnedObject();
 
             // The Mat wraps the pinned buffer without copying it, so the handle must stay
-            // allocated until CvtColor returns.
-            using (var mat = new Mat(grabbedImage.Height, grabbedImage.Width, DepthType.Cv8U, 1, pointer, grabbedImage.Width)) {
-                if (cropArea != null) {
-                    // The sub-Mat is a view of the same buffer limited to cropArea, so a 100 × 50
-                    // rectangle gives a 100 × 50 BGR image. The rectangle must lie inside the
-                    // frame.
-                    using (var subMat = new Mat(mat, cropArea.Value)) {
-                        var cropOutput = new Image<Bgr, byte>(subMat.Width, subMat.Height);
-                        CvtColor(subMat, cropOutput, colorConversion);
-                        handle.Free();
-                        return cropOutput;
+            // allocated until CvtColor returns; it is freed however the conversion ends.
+            try {
+                using (var mat = new Mat(grabbedImage.Height, grabbedImage.Width, DepthType.Cv8U, 1, pointer, grabbedImage.Width)) {
+                    if (cropArea != null) {
+                        // The sub-Mat is a view of the same buffer limited to cropArea, so a
+                        // 100 × 50 rectangle gives a 100 × 50 BGR image. The rectangle must lie
+                        // inside the frame.
+                        using (var subMat = new Mat(mat, cropArea.Value)) {
+                            var cropOutput = new Image<Bgr, byte>(subMat.Width, subMat.Height);
+                            CvtColor(subMat, cropOutput, colorConversion);
+                            return cropOutput;
+                        }
                     }
-                }
-                var output = new Image<Bgr, byte>(mat.Width, mat.Height);
-                CvtColor(mat, output, colorConversion);
-                handle.Free();
-                return output;
+                    var output = new Image<Bgr, byte>(mat.Width, mat.Height);
+                    CvtColor(mat, output, colorConversion);
+                    return output;
 
+                }
+            } finally {
+                handle.Free();
             }
         }
 

@@ -273,10 +273,14 @@ namespace LiveView.Logic.Camera
         public Size GetSlideViewSize()
         {
             // Canvas size in WPF units times the system scale gives physical pixels, so 1280×720
-            // at 1.25 becomes 1600×900; the cast drops fractions.
-            var width = (int)(_mainWindow.PictureCanvas.ActualWidth * _systemScale);
-            var height = (int)(_mainWindow.PictureCanvas.ActualHeight * _systemScale);
-            return new Size(width, height);
+            // at 1.25 becomes 1600×900; the cast drops fractions. Frames and pointers call this on
+            // other threads, so the canvas is read on the dispatcher.
+            return _mainWindow.Dispatcher.Invoke(() =>
+            {
+                var width = (int)(_mainWindow.PictureCanvas.ActualWidth * _systemScale);
+                var height = (int)(_mainWindow.PictureCanvas.ActualHeight * _systemScale);
+                return new Size(width, height);
+            });
         }
 
         private void OnCursorChangeRequest(Cursor cursor)

@@ -108,6 +108,11 @@ namespace LiveView.Logic.ImageAnalysis
 
                     return res;
                 }
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                {
+                    // The caller's cancellation goes on to the caller.
+                    throw;
+                }
                 catch (Exception e) when (e is HttpRequestException || e is IOException)
                 {
                     _log.Error(e);

@@ -41,9 +41,9 @@ namespace LiveView.Logic.ImageAnalysis
                 width = 1;
             }
 
-            var positivePen = new Pen(_positiveTumorCellColor, width);
-            var negativePen = new Pen(_negativeTumorCellColor, width);
-            var nonTumorPen = new Pen(_nonTumorCellColor, width);
+            using var positivePen = new Pen(_positiveTumorCellColor, width);
+            using var negativePen = new Pen(_negativeTumorCellColor, width);
+            using var nonTumorPen = new Pen(_nonTumorCellColor, width);
 
             foreach (Cell cell in cells)
             {
@@ -91,7 +91,7 @@ namespace LiveView.Logic.ImageAnalysis
                 return bitmap;
             }
             
-            var graphics = Graphics.FromImage(bitmap);
+            using var graphics = Graphics.FromImage(bitmap);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             // Cell coordinates are used directly as image pixels, so the offset is zero and the
             // scale is 1.

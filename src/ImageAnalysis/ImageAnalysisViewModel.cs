@@ -65,6 +65,7 @@ namespace LiveView.Logic.ImageAnalysis
         /// every analysis request.
         /// </summary>
         private CancellationTokenSource _cancellationTokenSource;
+        private readonly ILog _log = LogManager.GetLogger("ImageAnalysisViewModel");
 
         public AnalysisMarkerType _selectedMarker;
         /// <summary>
@@ -262,7 +263,28 @@ namespace LiveView.Logic.ImageAnalysis
                 return;
             }
 
-            await StartAnalysis(_selectedArea);
+            try
+            {
+                await StartAnalysis(_selectedArea);
+            }
+            catch (OperationCanceledException)
+            {
+                // Hiding the panel cancels the request and has already cleared the results.
+            }
+            catch (Exception e)
+            {
+                // A response that cannot be shown, such as a tumour cell with NaN intensity, ends
+                // the run as a server failure, with no result.
+                _log.Error(e);
+                _lastResponse = null;
+                MessageWindow.ShowAsNotification(
+                    Properties.Resources.ImageAnalysisTitle,
+                    "Server failed to process the request, try again or contact the developers.");
+            }
+            finally
+            {
+                IsBusy = false;
+            }
 
             // Runs after every outcome; after a failure _lastResponse is null, so the overlay
             // becomes empty.

@@ -69,6 +69,9 @@ namespace LiveView.Logic.ImageAnalysis
             // 0.8 becomes 0.71. The field is written directly so the callback does not fire.
             var value = Double.IsNaN(positiveThreshold) ? MinValue : Math.Min(MaxValue, positiveThreshold);
             _value = value;
+            // Without a server threshold, reset returns to that starting value.
+            if (Double.IsNaN(positiveThreshold))
+                _defaultValue = value;
             OnPropertyChanged(nameof(MinValue));
             OnPropertyChanged(nameof(MaxValue));
             OnPropertyChanged(nameof(Value));

@@ -62,7 +62,7 @@ namespace LiveView.Logic.Scale
                 using (var font = new Font("Arial", 8))
                 using (var brush = new SolidBrush(Color.White))
                 {
-                    var stringFormat = new StringFormat();
+                    using var stringFormat = new StringFormat();
                     
                     // The label starts 30 right and 10 down from the panel corner, above the
                     // horizontal line.

@@ -133,7 +133,7 @@ namespace LiveView.Logic.Tools
             var rect = new Rectangle(labelPoint, size);
             graphics.FillRectangle(bgBrush, rect);
             graphics.DrawRectangle(borderPen, rect);
-            var sf = new StringFormat();
+            using var sf = new StringFormat();
             graphics.DrawString(formatted, myFont, textBrush, labelPoint.X + TextPadding, labelPoint.Y + TextPadding, sf);
         }
 

@@ -17,6 +17,7 @@ using LiveView.Logic.Camera;
 using LiveView.Logic.CrossCutting.Events;
 using LiveView.Logic.Scale;
 using LiveView.Logic.Settings.Calibration.WhiteBalance;
+using log4net;
 
 namespace LiveView.Logic.Tools
 {
@@ -28,6 +29,7 @@ namespace LiveView.Logic.Tools
         private bool _isActive;
         private readonly Cursor _pipetteCursor;
         private IDisposable _wbMouseClickSub;
+        private readonly ILog _log = LogManager.GetLogger("WbTool");
 
         public bool IsActive => _isActive;
 
@@ -63,8 +65,17 @@ namespace LiveView.Logic.Tools
             _showMessage = false;
             var loc = ScaleMonitor.Instance.TranslateScreenCoordsToImage(args.Location);
             var calibrator = new WhiteBalanceCalibrator();
-            await calibrator.CalibrateOnGo(loc);
-            CameraSettings.SaveCurrent();
+            try
+            {
+                await calibrator.CalibrateOnGo(loc);
+                CameraSettings.SaveCurrent();
+            }
+            catch (Exception e)
+            {
+                // The handler is async void, so a failure, such as the camera dropping during the
+                // pick, is logged here rather than rethrown on the UI thread.
+                _log.Error(e);
+            }
             Deactivate();
         }
 

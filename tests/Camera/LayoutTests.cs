@@ -28,6 +28,16 @@ namespace LiveView.Tests.Camera
             Assert.Equal(new Point(offsetX, offsetY), new Point(data.OffsetX, data.OffsetY));
         }
 
+        [Fact]
+        public void ChangedFrameSizeOrPictureMode_IsNotAnsweredFromTheCache()
+        {
+            var strategy = new ProportionalScalingStrategy();
+            strategy.GetPositioningData(new Size(2000, 1000), new Size(1000, 800), PictureMode.Fit);
+
+            Assert.Equal(1.25f, strategy.GetPositioningData(new Size(2000, 1000), new Size(1000, 800), PictureMode.Fill).Scale);
+            Assert.Equal(2.5f, strategy.GetPositioningData(new Size(4000, 2000), new Size(1000, 800), PictureMode.Fill).Scale);
+        }
+
         /// <summary>
         /// A quarter of 800 px at 0.5 µm is 100 µm, a step; a quarter of 3000 px at 1 µm is 750 µm,
         /// as near 500 as 1000, and the tie goes to the larger step.

@@ -109,6 +109,19 @@ namespace LiveView.Tests.ImageAnalysis
             Assert.False(vm.ResetCommand.CanExecute(null));
         }
 
+        [Fact]
+        public void Threshold_WithoutAServerThreshold_ResetsToTheStartingValue()
+        {
+            var vm = new ThresholdViewModel(() => { });
+            UpdateValues(vm, new[] { Tumor(0.2), Tumor(0.7) }, double.NaN);
+            Assert.False(vm.ResetCommand.CanExecute(null));
+
+            vm.Value = 0.6;
+            vm.ResetCommand.Execute(null);
+
+            Assert.Equal(0.19, vm.Value, 6);
+        }
+
         private static AnalysisCell Tumor(double intensity) => new AnalysisCell { Intensity = intensity, Type = AnalysisCellType.Tumor };
 
         private static AnalysisCell NotTumor(double intensity) => new AnalysisCell { Intensity = intensity, Type = AnalysisCellType.NotTumor };

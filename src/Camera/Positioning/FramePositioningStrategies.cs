@@ -3,7 +3,7 @@
  * proportions, and the scaled image is centred. Fit takes the larger of the width and height
  * ratios, so the whole image shows with bars beside it. Fill takes the smaller ratio, so the view
  * is covered and the overflow falls outside at negative offsets. Each strategy instance caches its
- * result by view size only.
+ * result by view size, image size and picture mode.
  */
 using System;
 using System.Drawing;
@@ -39,13 +39,17 @@ namespace LiveView.Logic.Camera.Positioning
     public class ProportionalScalingStrategy : FramePositioningStrategy
     {
         private PositioningData _scalingData;
+        private Size _imageSize;
+        private PictureMode _pictureMode;
 
         public override PositioningData GetPositioningData(Size imageSize, Size desiredSize, PictureMode pictureMode = PictureMode.Fit)
         {
-            // A cached result is returned whenever the view size equals the previous one, even if
-            // the image size or picture mode has changed.
+            // A cached result is returned whenever the view size, image size and picture mode
+            // equal the previous ones.
             if (_scalingData != null 
-                && _scalingData.ViewSize == desiredSize)
+                && _scalingData.ViewSize == desiredSize
+                && _imageSize == imageSize
+                && _pictureMode == pictureMode)
             {
                 return _scalingData;
             }
@@ -62,6 +66,8 @@ namespace LiveView.Logic.Camera.Positioning
             int offsetX = (desiredSize.Width - scaledWidth) / 2;
             int offsetY = (desiredSize.Height - scaledHeight) / 2;
 
+            _imageSize = imageSize;
+            _pictureMode = pictureMode;
             _scalingData = new PositioningData(desiredSize, offsetX, offsetY, scaledWidth, scaledHeight, proportionalScale);
             return _scalingData;
         }
