@@ -22,7 +22,7 @@ namespace LiveView.Tests.Settings
             var pixels = new[,] { { 10, 100, 200 }, { 10, 100, 10 }, { 10, 200, 10 }, { 100, 200, 10 } };
             using (var image = new Image<Bgr, byte>(2, 2))
             using (var box = new CustomHistogramBox())
-            using (var builder = new DenseHistogram(256, new RangeF(0f, 255f)))
+            using (var builder = new DenseHistogram(256, new RangeF(0f, 256f)))
             {
                 for (var i = 0; i < 4; i++)
                     for (var c = 0; c < 3; c++)

@@ -60,9 +60,9 @@ namespace LiveView.Logic.Settings.ColorAdjustment
             // The image is Bgr, so the indexes 0, 1 and 2 below give the blue, green and red
             // planes in that order.
             var image = LastFrameManager.Instance.GetEmguCvImage();
-            // The 256 bins cover 0 to 255, one bin per byte intensity. The builder is reused for
-            // all three channels and disposed once.
-            using (var builder = new DenseHistogram(256, new RangeF(0f, 255f)))
+            // The 256 bins cover 0 to 255, one bin per byte intensity, as the upper bound is
+            // exclusive. The builder is reused for all three channels and disposed once.
+            using (var builder = new DenseHistogram(256, new RangeF(0f, 256f)))
             {
                 var hBlue = new Mat();
                 var hGreen = new Mat();
@@ -92,11 +92,15 @@ namespace LiveView.Logic.Settings.ColorAdjustment
                 // drawing.
                 Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
                 {
-                    HistogramBox.ClearHistogram();
-                    HistogramBox.AddHistogram(Color.Blue, hBlue, 256, new[] { 0f, 255f });
-                    HistogramBox.AddHistogram(Color.Green, hGreen, 256, new[] { 0f, 255f });
-                    HistogramBox.AddHistogram(Color.Red, hRed, 256, new[] { 0f, 255f });
-                    HistogramBox.Refresh();
+                    // The view may have been unloaded, and the box disposed, since this was queued.
+                    if (!HistogramBox.IsDisposed)
+                    {
+                        HistogramBox.ClearHistogram();
+                        HistogramBox.AddHistogram(Color.Blue, hBlue, 256, new[] { 0f, 255f });
+                        HistogramBox.AddHistogram(Color.Green, hGreen, 256, new[] { 0f, 255f });
+                        HistogramBox.AddHistogram(Color.Red, hRed, 256, new[] { 0f, 255f });
+                        HistogramBox.Refresh();
+                    }
                     hBlue.Dispose();
                     hGreen.Dispose();
                     hRed.Dispose();

@@ -163,5 +163,12 @@ namespace LiveView.Logic.Settings.ColorAdjustment
             _zedGraph.MasterPane.AxisChange(_graphic);
             base.Refresh();
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                _graphic.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

@@ -137,5 +137,12 @@ namespace LiveView.Logic.Settings.ExposureBrightnessChart
             _zedGraph.MasterPane.AxisChange(_graphics);
             base.Refresh();
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                _graphics.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

@@ -42,11 +42,11 @@ namespace LiveView.Logic.Settings.ExposureBrightnessChart
 
         public void DrawChart(System.Threading.CancellationToken cancellationToken)
         {
-            // Held for the whole sweep and released only in the finally block below.
-            var intensityLockerDisabler = IntensityLocker.Instance.DisableForScope(typeof(ExposureBrightnessChartView) + ".DrawChart");
             // Captured before any exposure changes so the finally block can restore it.
             var initialExposure = IntensityCalibrator.GetProportionalExposure(CameraSettings.Current.Exposure,
                 CameraSettings.Current.Gain);
+            // Held for the whole sweep and released only in the finally block below.
+            var intensityLockerDisabler = IntensityLocker.Instance.DisableForScope(typeof(ExposureBrightnessChartView) + ".DrawChart");
             // Ascending values from 2000 to 150000, the same range as the chart's fixed X axis.
             double[] exposureValues = new[]
             {
@@ -78,8 +78,8 @@ namespace LiveView.Logic.Settings.ExposureBrightnessChart
             var brightnessValues = new List<double>();
 
             // The async lambda makes StartNew return a Task of Task, so DrawChart returns at once
-            // while the sweep continues. The token only stops the task from starting if it is
-            // already cancelled.
+            // while the sweep continues. The task always starts, so an already cancelled token
+            // still reaches the finally block.
             Task.Factory.StartNew(async () =>
             {
                 try
@@ -95,23 +95,29 @@ namespace LiveView.Logic.Settings.ExposureBrightnessChart
                         // brightnessValues[i] pairs with exposureValues[i].
                         brightnessValues.Add(BrightnessMonitor.Instance.CurrentBrightness);
                     }
-                    // Reached only after the full sweep, so both arrays have the same length.
-                    ChartBox.DrawChart(exposureValues, brightnessValues.ToArray());
-                    // The repaint is queued on the UI dispatcher because this code runs on a pool
-                    // thread.
+                    // Reached only after the full sweep, so both arrays have the same length. The
+                    // chart is changed and repainted on the UI dispatcher because this code runs
+                    // on a pool thread.
                     await Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
                     {
+                        ChartBox.DrawChart(exposureValues, brightnessValues.ToArray());
                         ChartBox.Refresh();
                     }));
                 }
                 finally
                 {
                     // Restores the exposure even after cancellation or an exception; this wait
-                    // cannot be cancelled, so the locker is always re-enabled.
-                    await IntensityCalibrator.Instance.SetExposure(initialExposure, System.Threading.CancellationToken.None);
-                    intensityLockerDisabler.Dispose();
+                    // cannot be cancelled, and the locker is re-enabled even if restoring fails.
+                    try
+                    {
+                        await IntensityCalibrator.Instance.SetExposure(initialExposure, System.Threading.CancellationToken.None);
+                    }
+                    finally
+                    {
+                        intensityLockerDisabler.Dispose();
+                    }
                 }
-            }, cancellationToken);
+            });
         }
     }
 }

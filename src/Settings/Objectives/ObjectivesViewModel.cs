@@ -19,6 +19,7 @@ using LiveView.Logic.CrossCutting.Events;
 using LiveView.Logic.Settings.Calibration.Intensity;
 using LiveView.Logic.Settings.Expert;
 using LiveView.Logic.Tools;
+using log4net;
 
 namespace LiveView.Logic.Settings.Objectives
 {
@@ -99,8 +100,9 @@ namespace LiveView.Logic.Settings.Objectives
 
         private void CalibrateBrightness(int value)
         {
-            // Taken before the debounce delay and disposed only on the path where calibration
-            // completes.
+            // Taken before the debounce delay and disposed where calibration completes or fails.
+            // Every request uses the same scope name, so a superseded request leaves it to the
+            // newer one.
             var intensityLockerDisabler = IntensityLocker.Instance.DisableForScope(typeof(ObjectivesViewModel) + ".CalibrateBrightness");
             CancellationToken cancellationToken;
             // Cancelling the old source first makes any earlier request still in its delay or
@@ -135,7 +137,19 @@ namespace LiveView.Logic.Settings.Objectives
                             return;
                         }
 
-                        await IntensityCalibrator.Instance.Calibrate(targetBrightness, ct);
+                        try
+                        {
+                            await IntensityCalibrator.Instance.Calibrate(targetBrightness, ct);
+                        }
+                        catch (Exception e)
+                        {
+                            // A failed calibration ends the request; unless a newer request has
+                            // taken over the scope, locking resumes.
+                            LogManager.GetLogger(typeof(ObjectivesViewModel)).Error(e);
+                            if (!ct.IsCancellationRequested)
+                                intensityLockerDisabler.Dispose();
+                            return;
+                        }
                         // Is true only if no newer request cancelled the token during calibration.
                         _brightnessChangeFinished = !ct.IsCancellationRequested;
                         if (_brightnessChangeFinished)

@@ -1,7 +1,7 @@
 /*
  * Drives the white balance dialog. The start command sets the state to InProgress and runs the
- * white balance calibrator with intensity disabled. It then saves the camera settings and finally
- * calls the completion callback supplied by the caller. Step starts at NotCalibrated, and both
+ * white balance calibrator with intensity disabled. It then saves the camera settings, sets the
+ * state to Calibrated and finally calls the completion callback supplied by the caller. Step starts at NotCalibrated, and both
  * CanCalibrate and CanNext are worked out from it.
  */
 using System;
@@ -77,6 +77,7 @@ namespace LiveView.Logic.Settings.Calibration.WhiteBalance
                 await new WhiteBalanceCalibrator().Calibrate();
                 CameraSettings.SaveCurrent();
             }
+            NextStep(ColorCalibrationState.Calibrated, "White balance calibration has been completed.");
             // Runs only after calibration and saving have finished and the intensity scope has
             // ended, and it is skipped when the callback is null.
             _onWhiteBalanceCalibrationCompleted?.Invoke();

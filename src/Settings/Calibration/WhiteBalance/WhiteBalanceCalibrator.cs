@@ -93,8 +93,8 @@ namespace LiveView.Logic.Settings.Calibration.WhiteBalance
         private volatile int _framesAfterSettingsChange;
 
         /// <summary>
-        /// Static, so it reflects a calibration on any instance. It is cleared only when a
-        /// calibration reaches its end.
+        /// Static, so it reflects a calibration on any instance. It is cleared when a calibration
+        /// reaches its end, and when a pick with CalibrateOnGo fails.
         /// </summary>
         public static bool IsRunning { get; private set; }
 
@@ -133,50 +133,56 @@ namespace LiveView.Logic.Settings.Calibration.WhiteBalance
             IsRunning = true;
             var initialBrightness = IntensityLocker.Instance.TargetBrightness;
             IntensityLocker.Instance.TargetBrightness = OnGoCalibrationBrightness;
-
-            var outOfRange = false;
-            // Gains outside their allowed range are clamped first, so the scaling starts from
-            // valid values; a blue gain of 3.5, for example, becomes 3.
-            foreach (var colorParameter in _colorParameters)
+            try
             {
-                var value = colorParameter.Get();
-                if (value > colorParameter.MaxValue)
+                var outOfRange = false;
+                // Gains outside their allowed range are clamped first, so the scaling starts from
+                // valid values; a blue gain of 3.5, for example, becomes 3.
+                foreach (var colorParameter in _colorParameters)
                 {
-                    colorParameter.Set(colorParameter.MaxValue);
-                    outOfRange = true;
+                    var value = colorParameter.Get();
+                    if (value > colorParameter.MaxValue)
+                    {
+                        colorParameter.Set(colorParameter.MaxValue);
+                        outOfRange = true;
+                    }
+                    else if (value < colorParameter.MinValue)
+                    {
+                        colorParameter.Set(colorParameter.MinValue);
+                        outOfRange = true;
+                    }
                 }
-                else if (value < colorParameter.MinValue)
-                {
-                    colorParameter.Set(colorParameter.MinValue);
-                    outOfRange = true;
-                }
-            }
 
-            // Only a clamp triggers this pause. As in Calibrate, no frame subscription is active
-            // yet, so the wait ends on its timeout.
-            if (outOfRange)
+                // Only a clamp triggers this pause. As in Calibrate, no frame subscription is
+                // active yet, so the wait ends on its timeout.
+                if (outOfRange)
+                {
+                    _framesAfterSettingsChange = 0;
+                    _settingsAppliedEvent.Reset();
+                    await WaitOneAsync(_settingsAppliedEvent, IterationTimeout, CancellationToken.None);
+                }
+
+                var lastFrameSize = LastFrameManager.Instance.GetSize();
+                var imageWidth = lastFrameSize.Width;
+                var imageHeight = lastFrameSize.Height;
+
+                // A 3×3 patch around the marked pixel, shifted or shrunk at the image edges. Pixel
+                // (100, 50) gives a 3×3 rectangle at (99, 49); pixel (0, 0) gives one starting at
+                // (0, 0), and a pixel in the last column gives one 2 wide that ends with it.
+                var knownWhiteArea = new Rectangle(
+                    knownWhitePixel.X >= 1 ? knownWhitePixel.X - 1 : 0, knownWhitePixel.Y >= 1 ? knownWhitePixel.Y - 1 : 0,
+                    knownWhitePixel.X + 2 > imageWidth ? imageWidth - knownWhitePixel.X + 1 : 3,
+                    knownWhitePixel.Y + 2 > imageHeight ? imageHeight - knownWhitePixel.Y + 1 : 3);
+
+                await RunCalibrationCycle(IterationTimeout, knownWhiteArea);
+            }
+            finally
             {
-                _framesAfterSettingsChange = 0;
-                _settingsAppliedEvent.Reset();
-                await WaitOneAsync(_settingsAppliedEvent, IterationTimeout, CancellationToken.None);
+                // The previous target brightness is restored after the cycle, even when it
+                // fails, so the saved target is not left at the pick's brightness.
+                IntensityLocker.Instance.TargetBrightness = initialBrightness;
+                IsRunning = false;
             }
-
-            var lastFrameSize = LastFrameManager.Instance.GetSize();
-            var imageWidth = lastFrameSize.Width;
-            var imageHeight = lastFrameSize.Height;
-
-            // A 3×3 patch around the marked pixel, shifted or shrunk at the image edges. Pixel
-            // (100, 50) gives a 3×3 rectangle at (99, 49); pixel (0, 0) gives one starting at (0,
-            // 0).
-            var knownWhiteArea = new Rectangle(
-                knownWhitePixel.X >= 1 ? knownWhitePixel.X - 1 : 0, knownWhitePixel.Y >= 1 ? knownWhitePixel.Y - 1 : 0,
-                knownWhitePixel.X + 3 > imageWidth ? imageWidth - knownWhitePixel.X : 3,
-                knownWhitePixel.Y + 3 > imageHeight ? imageHeight - knownWhitePixel.Y : 3);
-
-            await RunCalibrationCycle(IterationTimeout, knownWhiteArea);
-            // The previous target brightness is restored only after the cycle completes.
-            IntensityLocker.Instance.TargetBrightness = initialBrightness;
-            IsRunning = false;
 
             EventBus.Instance.CameraSettingsChanged.OnNext(Unit.Default);
         }
@@ -251,8 +257,10 @@ namespace LiveView.Logic.Settings.Calibration.WhiteBalance
                     foreach (var colorParameter in _colorParameters)
                     {
                         // Index picks the value computed for the same channel, since both arrays
-                        // follow B, G, R order.
-                        colorParameter.Set(newColorParameters[colorParameter.Index]);
+                        // follow B, G, R order. A later rescaling can push an earlier gain out of
+                        // its range again, so each is clamped to its range when written.
+                        colorParameter.Set(Math.Min(colorParameter.MaxValue,
+                            Math.Max(colorParameter.MinValue, newColorParameters[colorParameter.Index])));
                     }
 
                     // After the last allowed adjustment the gains are written but not measured
