@@ -44,6 +44,7 @@ namespace LiveView.Logic.Settings.Objectives
         /// token.
         /// </summary>
         private CancellationTokenSource _brightnessCts = new CancellationTokenSource();
+        private readonly ILog _log = LogManager.GetLogger("ObjectivesViewModel");
 
         public RelayCommand AdjustWhiteBalance { get; }
 
@@ -145,7 +146,7 @@ namespace LiveView.Logic.Settings.Objectives
                         {
                             // A failed calibration ends the request; unless a newer request has
                             // taken over the scope, locking resumes.
-                            LogManager.GetLogger(typeof(ObjectivesViewModel)).Error(e);
+                            _log.Error(e);
                             if (!ct.IsCancellationRequested)
                                 intensityLockerDisabler.Dispose();
                             return;

@@ -1,8 +1,8 @@
 /*
  * Drives the white balance dialog. The start command sets the state to InProgress and runs the
  * white balance calibrator with intensity disabled. It then saves the camera settings, sets the
- * state to Calibrated and finally calls the completion callback supplied by the caller. Step starts at NotCalibrated, and both
- * CanCalibrate and CanNext are worked out from it.
+ * state to Calibrated and finally calls the completion callback supplied by the caller. Step
+ * starts at NotCalibrated, and both CanCalibrate and CanNext are worked out from it.
  */
 using System;
 using System.Threading.Tasks;
