@@ -299,9 +299,9 @@ namespace LiveView.Logic.Camera
             // BG8, and only if both are refused is the starting format logged.
             var param = _camera.Parameters[PixelFormat];
             var value = param.GetValue();
-            var format1Ok = value == PixelFormat.BayerRG8;
-            var format2Ok = value == PixelFormat.BayerBG8;
-            if (!format1Ok && !format2Ok
+            var isBayerRG8 = value == PixelFormat.BayerRG8;
+            var isBayerBG8 = value == PixelFormat.BayerBG8;
+            if (!isBayerRG8 && !isBayerBG8
                 && !param.TrySetValue(PixelFormat.BayerRG8)
                 && !param.TrySetValue(PixelFormat.BayerBG8))
             {
@@ -432,7 +432,7 @@ namespace LiveView.Logic.Camera
 
                 // disposing Camera object during main thread deadlocks application
                 // because camera frees some resources using Application.Current.Dispatcher.Invoke()
-                var task = Task.Factory.StartNew(() => camera.Dispose()).Wait(200);
+                Task.Factory.StartNew(() => camera.Dispose()).Wait(200);
                
                 // Wait(200) waits at most 200 ms; if disposal takes longer it carries on in the
                 // background and this event is raised anyway.

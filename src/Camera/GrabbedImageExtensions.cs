@@ -57,8 +57,7 @@ namespace LiveView.Logic.Camera {
                     }
                     // Apply returns a new image, so the source wrapper can be disposed and the pin
                     // released after this call, or after it fails.
-                    var result = filter.Apply(dataImage);
-                    return result;
+                    return filter.Apply(dataImage);
                 }
             } finally {
                 handle.Free();

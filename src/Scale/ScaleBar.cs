@@ -30,7 +30,7 @@ namespace LiveView.Logic.Scale
             var scaleBarSize = ScaleBarSizer.GetBestSize(onePixelLength, containerSize.Width);
             // Adds the painter's margins on both sides, so a 200-pixel bar becomes a 210-pixel
             // panel and its line spans exactly 200.
-            var canvasWidth = scaleBarSize.Pixels + ScaleBarPainter.LinesMargin + 5;
+            var canvasWidth = scaleBarSize.Pixels + ScaleBarPainter.LinesMargin + ScaleBarPainter.LinesMargin;
 
             if (!_isVisible)
                 return;

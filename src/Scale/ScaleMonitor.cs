@@ -97,8 +97,7 @@ namespace LiveView.Logic.Scale
                 throw new ArgumentOutOfRangeException(nameof(pixelSizeRatio));
 
             // For example, view scale 2 and ratio 4 give 0.5. A ratio of 0 or below throws.
-            var onePixel = 1 * _imageViewScale / pixelSizeRatio;
-            return onePixel;
+            return 1 * _imageViewScale / pixelSizeRatio;
         }
 
 
