@@ -21,9 +21,6 @@ using RowDefinition = System.Windows.Controls.RowDefinition;
 
 namespace LiveView.Logic.Broadcast
 {
-    /// <summary>
-    /// Interaction logic for QrCodeWindow.xaml
-    /// </summary>
     public partial class QrCodeWindow : MetroWindow
     {
         public QrCodeWindow()

@@ -191,7 +191,7 @@ namespace LiveView.Logic.Updating
                     {
                         _logger.Info("Applying the downloaded release(s)...");
 
-                        var downloadTimer = Stopwatch.StartNew();
+                        var applyTimer = Stopwatch.StartNew();
 
                         await updateManager.ApplyReleases(updateInfo, p =>
                         {
@@ -201,9 +201,9 @@ namespace LiveView.Logic.Updating
                             });
                         });
                         
-                        downloadTimer.Stop();
+                        applyTimer.Stop();
                         
-                        _logger.Info($"The downloaded release(s) applied in {downloadTimer.Elapsed}");
+                        _logger.Info($"The downloaded release(s) applied in {applyTimer.Elapsed}");
                     }
 
                     StructuredLog.AppUpdated(currentVersionString, updateVersionString, updateType.ToString());

@@ -96,7 +96,7 @@ namespace LiveView.Logic.Broadcast.Streaming
                 await _connection.StartAsync(_cts.Token).ConfigureAwait(false);
 
                 // Joins and sends the current state before any frame is sent.
-                JoinSessionAsync();
+                JoinSession();
 
                 _frameSender.Attach(_connection);
                 // The loop runs on a pool thread so Start does not wait for it. Its exceptions are
@@ -197,7 +197,7 @@ namespace LiveView.Logic.Broadcast.Streaming
             // After joining or reconnecting the id is null, and the state carries no clientId
             // field.
             if (clientId != null)
-                state["clientId"] = clientId.ToString();
+                state["clientId"] = clientId;
 
             _connection.SendIfConnected("currentState", state.ToString(), _cts.Token);
         }
@@ -235,7 +235,7 @@ namespace LiveView.Logic.Broadcast.Streaming
                 var oldCts = this._cts;
                 this._cts = new CancellationTokenSource();
                 oldCts.Dispose();
-                JoinSessionAsync();
+                JoinSession();
             });
 
             return connection;
@@ -245,7 +245,7 @@ namespace LiveView.Logic.Broadcast.Streaming
         /// Runs synchronously. The join send blocks for up to five seconds, then the current state
         /// goes out without a client id.
         /// </summary>
-        private void JoinSessionAsync()
+        private void JoinSession()
         {
             _log.Info("BroadcastStream will join channel " + _currentSessionId);
             _connection.SendIfConnected("join", _currentSessionId, _cts.Token);

@@ -31,10 +31,10 @@ namespace LiveView.Logic.Broadcast.Streaming
 
             var color = Color.FromArgb((byte)(float.Parse(colorItems[4], System.Globalization.CultureInfo.InvariantCulture) * 255), r, g, b);
 
-            var jIntervalMs = jtoken.Value<JArray>("points");
+            var jPoints = jtoken.Value<JArray>("points");
 
             // Each point carries its own interval, which is passed to the drawer unchanged.
-            foreach (var item in jIntervalMs)
+            foreach (var item in jPoints)
             {
                 var x = item.Value<int>("x");
                 var y = item.Value<int>("y");

@@ -54,8 +54,7 @@ namespace LiveView.Logic.Broadcast.Streaming
             // second.
             var dt = DateTimeOffset.FromUnixTimeSeconds(EndianBitConverter.Little.ToInt32(unixTime, 0));
             var time = DateTimeOffset.UtcNow - dt;
-            var result =  AdjustInterval(time);
-            return result;
+            return AdjustInterval(time);
         }
 
         private DataReceivedResult AdjustInterval(TimeSpan time)

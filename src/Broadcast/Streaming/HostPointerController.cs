@@ -44,7 +44,7 @@ namespace LiveView.Logic.Broadcast.Streaming
             var hostColorGreen = 100;
             var hostColorBlue = 30;
             // hostAlpha 1 gives 255, so the host colour is fully opaque.
-            _hostColor = Color.FromArgb((int)(hostAlpha * 255), hostColorRed, hostColorGreen, hostColorBlue);
+            _hostColor = Color.FromArgb(hostAlpha * 255, hostColorRed, hostColorGreen, hostColorBlue);
         }
 
         public void Attach()

@@ -107,8 +107,7 @@ namespace LiveView.Logic.Broadcast.Streaming
             // Taking the larger ratio inverts the min-based fit in
             // ClientPointerDrawer.TranslateAndDraw. For example, a 1280 by 720 stream and a 640 by
             // 480 view give 2 and 1.5, so 2, and view point (100, 50) is sent as (200, 100).
-            var ratio = Math.Max(wRatio, hRatio);
-            return ratio;
+            return Math.Max(wRatio, hRatio);
         }
 
         public void Detach()

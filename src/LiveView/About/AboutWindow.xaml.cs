@@ -5,9 +5,6 @@ using System.Windows;
 using MahApps.Metro.Controls;
 namespace LiveView.About
 {
-    /// <summary>
-    /// Interaction logic for AboutWindow.xaml
-    /// </summary>  
     public partial class AboutWindow : MetroWindow
     {
         public AboutWindow()

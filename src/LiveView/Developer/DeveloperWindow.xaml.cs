@@ -22,9 +22,6 @@ using MahApps.Metro.Controls;
 
 namespace LiveView.Developer
 {
-    /// <summary>
-    /// Interaction logic for DeveloperWindow.xaml
-    /// </summary>
     public partial class DeveloperWindow : MetroWindow
     {
         private IDisposable _broadcastIntervalChangedSub;

@@ -6,9 +6,6 @@ using MahApps.Metro.Controls;
 
 namespace LiveView.License
 {
-    /// <summary>
-    /// Interaction logic for LicenseWindow.xaml
-    /// </summary>
     public partial class LicenseWindow : MetroWindow
     {
         public LicenseWindow()

@@ -10,9 +10,6 @@ using MahApps.Metro.Controls;
 
 namespace LiveView.Infrastructure.Controls
 {
-    /// <summary>
-    /// Interaction logic for MessageWindow.xaml
-    /// </summary>
     public partial class MessageWindow : MetroWindow
     {
         public MessageWindow()
