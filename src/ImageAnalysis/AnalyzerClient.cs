@@ -146,8 +146,7 @@ namespace LiveView.Logic.ImageAnalysis
                     throw new Exception(error);
                 }
 
-                var res = JsonConvert.DeserializeObject<AnalysisResponse>(await response.Content.ReadAsStringAsync());
-                return res;
+                return JsonConvert.DeserializeObject<AnalysisResponse>(await response.Content.ReadAsStringAsync());
             }
         }
     }

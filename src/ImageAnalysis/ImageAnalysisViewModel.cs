@@ -134,7 +134,7 @@ namespace LiveView.Logic.ImageAnalysis
                 toolManager,
                 OnSelectRegionToolIsActiveChanged,
                 OnRegionSelected,
-                64);
+                AnalyzerClient.MindPeakAnalyzerOffset);
             Markers = new[]
                 {
                     AnalysisMarkerType.Ki67,

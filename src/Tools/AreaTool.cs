@@ -37,7 +37,7 @@ namespace LiveView.Logic.Tools
 
             // Seeds the list with two copies of the first click: one becomes the closing vertex
             // and the other the cursor slot.
-            var obs1 = EventBus.Instance.SlideViewMouseDown.Take(1).Select(arg =>
+            var startDrawingStream = EventBus.Instance.SlideViewMouseDown.Take(1).Select(arg =>
                 new List<PointF>
                 {
                     arg.Location,
@@ -58,7 +58,7 @@ namespace LiveView.Logic.Tools
             // to M inserts after the start point because Count is 2, giving [A, M, A]. A move to N
             // then replaces index 1, giving [A, N, A], and a click at B inserts at index 1, giving
             // [A, B, N, A].
-            var stream = obs1.SelectMany(points =>
+            var stream = startDrawingStream.SelectMany(points =>
             {
                     return drawingProcess;
                 }, (points, newPoint) =>
@@ -141,7 +141,7 @@ namespace LiveView.Logic.Tools
             
             using (var solidBrush = new SolidBrush(Color.FromArgb(64, ToolManager.MainDrawingColor)))
             {
-                using (var pen = new Pen(ToolManager.MainDrawingColor, 2))
+                using (var pen = new Pen(ToolManager.MainDrawingColor, ToolManager.MainDrawingLineThickness))
                 {
                     if (_isActive)
                     {

@@ -91,15 +91,15 @@ namespace LiveView.Logic.Tools
         private void DrawLine(Point start, Point end, Graphics g)
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using var blackPen = new Pen(ToolManager.MainDrawingColor, 2);
+            using var linePen = new Pen(ToolManager.MainDrawingColor, ToolManager.MainDrawingLineThickness);
             if(_isActive)
-                blackPen.DashStyle = DashStyle.Dash;
+                linePen.DashStyle = DashStyle.Dash;
             else
-                blackPen.DashStyle = DashStyle.Solid;
-            g.DrawLine(blackPen, start, end);
+                linePen.DashStyle = DashStyle.Solid;
+            g.DrawLine(linePen, start, end);
             // The end marks are always solid, even while the line itself is dashed during an
             // active measurement.
-            blackPen.DashStyle = DashStyle.Solid;
+            linePen.DashStyle = DashStyle.Solid;
             // Calulates the angel of line with X axis.
             var dx = GeometryHelper.GetDistanceX(start, end);
             var dy = GeometryHelper.GetDistanceY(start, end);
@@ -113,10 +113,10 @@ namespace LiveView.Logic.Tools
             // with the line.
             var clamp1 = GeometryHelper.RotatePoint(new Point(start.X, start.Y + 6), start, phi);
             var clamp2 = GeometryHelper.RotatePoint(new Point(start.X, start.Y - 6), start, phi);
-            g.DrawLine(blackPen, clamp1, clamp2);
+            g.DrawLine(linePen, clamp1, clamp2);
             var clamp3 = GeometryHelper.RotatePoint(new Point(end.X, end.Y + 6), end, phi);
             var clamp4 = GeometryHelper.RotatePoint(new Point(end.X, end.Y - 6), end, phi);
-            g.DrawLine(blackPen, clamp3, clamp4);
+            g.DrawLine(linePen, clamp3, clamp4);
         }
 
         private void DrawValue(Point startPoint, Point endPoint, double lengthMicrons, Graphics graphics)
@@ -167,7 +167,7 @@ namespace LiveView.Logic.Tools
         /// Receives the micron length computed by OnMeasured(). The base behaviour only stops
         /// tracking and marks the tool inactive.
         /// </summary>
-        protected virtual void OnMeasured(double pixelsDistance)
+        protected virtual void OnMeasured(double lengthMicrons)
         {
             DeactivateInternal();
         }

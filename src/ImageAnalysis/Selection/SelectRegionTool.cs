@@ -92,7 +92,7 @@ namespace LiveView.Logic.ImageAnalysis.Selection
             // Only the first mouse-down is taken. The list starts with the press point twice, and
             // moves are inserted before the last element, so the start point always stays last and
             // the polygon closes on itself.
-            IObservable<List<PointF>> yPositions = EventBus.Instance.SlideViewMouseDown
+            IObservable<List<PointF>> mouseDown = EventBus.Instance.SlideViewMouseDown
                 .Take(1)
                 .Select(arg =>
                 {
@@ -123,7 +123,7 @@ namespace LiveView.Logic.ImageAnalysis.Selection
             // press at (10,10) gives [(10,10),(10,10)], and a move to (20,15) gives
             // [(10,10),(20,15),(10,10)]. TakeUntil ends the stream on the first mouse-up, and that
             // completion calls OnFreehandSelectionFinished.
-            IObservable<List<PointF>> movements = yPositions.SelectMany(points => mouseMove, (points, newPoint) =>
+            IObservable<List<PointF>> movements = mouseDown.SelectMany(points => mouseMove, (points, newPoint) =>
             {
                 _showInstructions = false;
 
