@@ -7,6 +7,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using LiveView.Logic.CrossCutting.Events;
+using LiveView.Logic.Settings.Calibration.Objectives;
 using Newtonsoft.Json;
 
 namespace LiveView.Logic.Settings
@@ -59,10 +60,10 @@ namespace LiveView.Logic.Settings
 				// Keeps only the first seven entries. With ten stored, n is 3 and index 7 is
 				// removed three times; with seven or fewer, n is not positive and nothing is
 				// removed.
-				var n = list.Count - 7;
+				var n = list.Count - PresetListWindowViewModel.MaxObjectivesCount;
 				for (var i = 0; i < n; i++)
 				{
-					list.RemoveAt(7);
+					list.RemoveAt(PresetListWindowViewModel.MaxObjectivesCount);
 				}
 
 				Presets = list.ToArray();

@@ -111,7 +111,7 @@ namespace LiveView.Logic.Settings.ColorAdjustment
 
             // The command parameter must be a boxed bool. Any other value, including null, throws
             // at the cast.
-            ChangeAdditionalSettingsShownCommand = new RelayCommand((val) => ChangeExpertSettingsShown((bool)val));
+            ChangeAdditionalSettingsShownCommand = new RelayCommand((val) => ChangeAdditionalSettingsShown((bool)val));
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace LiveView.Logic.Settings.ColorAdjustment
             OnPropertyChanged(nameof(MagentaSat));
         }
 
-        private void ChangeExpertSettingsShown(bool val)
+        private void ChangeAdditionalSettingsShown(bool val)
         {
             AdditionalSettingsShown = val;
             OnPropertyChanged(nameof(AdditionalSettingsShown));

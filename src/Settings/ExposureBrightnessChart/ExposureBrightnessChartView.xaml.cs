@@ -25,13 +25,13 @@ namespace LiveView.Logic.Settings.ExposureBrightnessChart
         public ExposureBrightnessChartView()
         {
             InitializeComponent();
-            Unloaded += ColorAdjustmentView_Unloaded;
+            Unloaded += ExposureBrightnessChartView_Unloaded;
         }
 
-        private void ColorAdjustmentView_Unloaded(object sender, RoutedEventArgs e)
+        private void ExposureBrightnessChartView_Unloaded(object sender, RoutedEventArgs e)
         {
             // Unsubscribes first, so a second Unloaded cannot dispose ChartBox again.
-            Unloaded -= ColorAdjustmentView_Unloaded;
+            Unloaded -= ExposureBrightnessChartView_Unloaded;
             ChartBox.Dispose();
         }
 

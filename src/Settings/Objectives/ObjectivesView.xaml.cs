@@ -63,7 +63,7 @@ namespace LiveView.Logic.Settings.Objectives
 
             // Maps F1 to index 0 through F5 to index 4, so F3 gives 2; a key beyond the number of
             // presets is ignored.
-            var presetIndex = (int) (e.Key - Key.F1);
+            var presetIndex = e.Key - Key.F1;
             if (objectivesVm.Presets.Length > presetIndex)
               objectivesVm.Select(objectivesVm.Presets[presetIndex].Preset.Id);
           }

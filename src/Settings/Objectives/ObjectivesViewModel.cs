@@ -121,9 +121,9 @@ namespace LiveView.Logic.Settings.Objectives
                 if (cancellationToken.IsCancellationRequested) return;
                 new RelayCommand(async input =>
                     {
-                        var value1 = (Tuple<double, CancellationToken>) input;
-                        var targetBrightness = value1.Item1;
-                        var ct = value1.Item2;
+                        var args = (Tuple<double, CancellationToken>) input;
+                        var targetBrightness = args.Item1;
+                        var ct = args.Item2;
                         try
                         {
                             // Debounce window: a newer Brightness set arriving within 50 ms

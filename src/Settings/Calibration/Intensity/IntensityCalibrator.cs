@@ -45,7 +45,7 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
                 _maxGain = 20;
             }
 
-            _maxAllowedProportionalExopsure = GetProportionalExposure(_maxExposure, _maxGain);
+            _maxAllowedProportionalExposure = GetProportionalExposure(_maxExposure, _maxGain);
         }
         
         public static IntensityCalibrator Instance => _instance.Value;
@@ -125,7 +125,7 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
 
         private double _currentBrightness;
         private readonly double _maxExposure, _maxGain;
-        private readonly double _maxAllowedProportionalExopsure;
+        private readonly double _maxAllowedProportionalExposure;
         private readonly ManualResetEvent _settingsAppliedEvent = new ManualResetEvent(false);
 
         /// <summary>
@@ -265,9 +265,9 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
                         ? currentExposure * (1 + Math.Log(targetBrightnessDenormalized, 8) - Math.Log(currentBrightness, 8))
                         : currentExposure * (1 + Math.Log(targetBrightnessDenormalized, 4) - Math.Log(currentBrightness, 4));
 
-                    if (newExposure > _maxAllowedProportionalExopsure)
+                    if (newExposure > _maxAllowedProportionalExposure)
                     {
-                        newExposure = _maxAllowedProportionalExopsure;
+                        newExposure = _maxAllowedProportionalExposure;
                     }
                     else if (newExposure < MinAllowedExposure) 
                     {
@@ -313,7 +313,7 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
                 new KeyValuePair<double, double>(240, 0.0000123813)
             };
 
-            var currentBrightnessAbs = currentBrightness > 240
+            var clampedBrightness = currentBrightness > 240
                 ? 240
                 : currentBrightness < 35
                     ? 35
@@ -324,9 +324,9 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
             {
                 var a = calibrationData[i-1];
                 var b = calibrationData[i];
-                if (currentBrightnessAbs >= a.Key && currentBrightnessAbs <= b.Key)
+                if (clampedBrightness >= a.Key && clampedBrightness <= b.Key)
                 {
-                    multiplier = (currentBrightnessAbs - a.Key) / (b.Key - a.Key) * (b.Value - a.Value) + a.Value;
+                    multiplier = (clampedBrightness - a.Key) / (b.Key - a.Key) * (b.Value - a.Value) + a.Value;
                     break;
                 }
             }
@@ -361,7 +361,7 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
                         if (targetBrightness > _currentBrightness)
                         {
                             min = GetProportionalExposure(CameraSettings.Current.Exposure, CameraSettings.Current.Gain);
-                            max = _maxAllowedProportionalExopsure;
+                            max = _maxAllowedProportionalExposure;
                         }
                         else
                         {
@@ -428,7 +428,7 @@ namespace LiveView.Logic.Settings.Calibration.Intensity
                             MinAllowedExposure;
                         var maxBest = targetBrightness < brightness ? 
                             exposure : 
-                            _maxAllowedProportionalExopsure;
+                            _maxAllowedProportionalExposure;
                         // Here break leaves the restart loop itself, so a bracket crossed before
                         // any step ends the search.
                         if (minBest > maxBest)

@@ -208,7 +208,7 @@ namespace LiveView.Logic.Settings.Calibration.WhiteBalance
                     // ratio is at least 1 and the gains only grow before normalisation. A zero
                     // channel average makes the ratio infinite, or NaN when the maximum is zero
                     // too.
-                    var gain = values.Select(colorBrightness2 => maxBrightness / colorBrightness2).ToArray();
+                    var gain = values.Select(channelBrightness => maxBrightness / channelBrightness).ToArray();
 
                     // Multiplies each current gain by its ratio. Products that are infinite or NaN
                     // fall back to that channel's maximum gain.
