@@ -15,10 +15,6 @@ using MahApps.Metro.Controls;
 
 namespace LiveView.Logic.Dicom.Settings
 {
-	/// <summary>
-	/// ConnectionSettingsWindow.xaml 的互動邏輯
-	/// </summary>
-
 	public partial class ConnectionSettingsWindow : MetroWindow
 	{
 		public ConnectionSettingsWindow()

@@ -31,7 +31,7 @@ namespace LiveView.Logic.Dicom.Export.Patient
         public PatientEntity SelectedPatientFromHistory
         {
             get => _selectedPatientFromHistory;
-            // Raising a change for GoNextCommand makes the view re-check CanGonextCommand when the
+            // Raising a change for GoNextCommand makes the view re-check CanGoNextCommand when the
             // pick changes.
             set => SetProperty(ref _selectedPatientFromHistory, value, () => OnPropertyChanged(nameof(GoNextCommand)));
         }
@@ -95,7 +95,7 @@ namespace LiveView.Logic.Dicom.Export.Patient
             ForwardPropertyChangedEvent(WorklistQuery, nameof(WorklistQuery.SelectedEntry), nameof(GoNextCommand));
             ForwardPropertyChangedEvent(WorklistQuery, nameof(WorklistQuery.StudyDescription), nameof(GoNextCommand));
 
-            GoNextCommand = new RelayCommand(OnGoNextCommand, CanGonextCommand);
+            GoNextCommand = new RelayCommand(OnGoNextCommand, CanGoNextCommand);
             CancelCommand = new RelayCommand(OnCancel);
             RefreshWorklist = new RelayCommand(OnRefreshWorklist);
         }
@@ -105,7 +105,7 @@ namespace LiveView.Logic.Dicom.Export.Patient
         /// a worklist entry, tab 1 an entry plus a non-blank study description, and tab 2 a history
         /// pick; any other index returns false.
         /// </summary>
-        private bool CanGonextCommand(object arg)
+        private bool CanGoNextCommand(object arg)
         {
             if (SelectedTabIndex == 0 && WorklistSelection.SelectedEntry != null)
                 return true;
@@ -137,7 +137,7 @@ namespace LiveView.Logic.Dicom.Export.Patient
         }
 
         /// <summary>
-        /// Call only after CanGonextCommand has allowed Next, because tabs 0 and 1 use their
+        /// Call only after CanGoNextCommand has allowed Next, because tabs 0 and 1 use their
         /// selected entry without a null check. Returns null for any index other than 0 to 2.
         /// </summary>
         public PatientEntity GetSelectedPatient()
